@@ -1,0 +1,9 @@
+namespace TimeTracking.Helpers;
+
+public enum ClockSkewClassification
+{
+    Normal,
+    LikelyHibernation,
+    ClockRollback,
+    UnexplainedForwardJump
+}
