@@ -301,7 +301,7 @@ namespace TimeTracking
                 {
                     logger.Error("Window.WebContents.process-hang " + args.ToString(), args);
                     Window.Reload();
-                }).Wait();
+                });
 
                 if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows) || RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
                 {
@@ -317,8 +317,8 @@ namespace TimeTracking
                 MenuItem eOpen = new MenuItem { Label = "Open", Click = () => Window.Restore() };
                 MenuItem eMinimize = new MenuItem { Label = "Minimize", Click = () => Window.Minimize() };
                 MenuItem eClose = new MenuItem { Label = "Exit", Click = () => Window.Close() };
-                Electron.Tray.Show(icoPathGrey, new MenuItem[] { eOpen, eMinimize, eClose }).Wait();
-                Electron.Tray.SetToolTip("Rennetia Time Tracker").Wait();
+                Electron.Tray.Show(icoPathGrey, new MenuItem[] { eOpen, eMinimize, eClose });
+                Electron.Tray.SetToolTip("Rennetia Time Tracker");
                 Electron.Tray.OnClick += Tray_OnClick;
             }
             else

@@ -6,6 +6,7 @@ using TimeTracking.Helpers;
 using ElectronNET.API.Entities;
 using ElectronNET.API;
 using TimeTracking.API;
+using Notification = TimeTracking.Model.Notification;
 
 namespace TimeTracking.Services
 {

@@ -57,6 +57,7 @@ namespace TimeTracking.Model
                     {
                         _logger.LogInformation("Legacy db path " + testPath);
                         _dbPath = testPath;                        
+                        TryImport();
                     }
                 }
                 _logger.LogInformation("DB is ready!");

@@ -1,5 +1,4 @@
 using System;
-using TimeTracking.Enums;
 using TimeTracking.Model;
 
 namespace TimeTracking.Services

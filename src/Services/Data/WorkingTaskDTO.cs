@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using TimeTracking.Enums;
 using TimeTracking.Helpers;
 using TimeTracking.Model;
 

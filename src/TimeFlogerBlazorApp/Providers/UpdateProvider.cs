@@ -36,6 +36,9 @@ namespace TimeTracking.Providers
         {
             _config = config;
             _logger = logger;
+            _workingTimeService = workingTimeService;
+            _appStateService = appStateService;
+            _messageWindowFactory = messageWindowFactory;
             Console.WriteLine($" updater guid {guid}");
             if (ElectronNET.API.HybridSupport.IsElectronActive)
             {
@@ -50,9 +53,6 @@ namespace TimeTracking.Providers
             }
 
           
-            _workingTimeService = workingTimeService;
-            _appStateService = appStateService;
-            _messageWindowFactory = messageWindowFactory;
             _appStateService.OnAllStoppedAndSyncToAppUpdate += _appStateService_OnAllStoppedAndSyncToAppUpdate;
             _appStateService.OnAppHaveToBeUpdated += AppHaveToBeUpdated;
 

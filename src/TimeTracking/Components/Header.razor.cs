@@ -135,7 +135,7 @@ namespace TimeTracking.Components
 
         private async Task CheckUpdate()
         {
-            await updateProvider.CheckIfUpdateIsAvailable(showMessageIfNotAvailable: true);
+            await updateProvider.CheckIfUpdateIsAvailable(byUser: true);
         }
 
         private async Task RefreshAvatar()

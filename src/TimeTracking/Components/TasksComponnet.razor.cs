@@ -285,6 +285,8 @@ public class TasksComponnet : ComponentBase, IDisposable
         {
             newTaskList.Add(runningTask);
         }
+        else if (runningTask != null && newTaskList?.Any(t => t.RevisionId == runningTask.RevisionId) == false)
+            missingTaskMessageService.ShowMessage(runningTask);
 
         await ReloadTodayTaskIdsAsync();
 

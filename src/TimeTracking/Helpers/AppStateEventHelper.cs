@@ -19,6 +19,7 @@ namespace TimeTracking.Helpers
 
         public void AddTimestamp()
         {
+            _inactivityGapDetector.AddTimestamp(DateTime.Now);
         }
 
         public bool HasLongBreaker(TimeSpan threshold, out DateTime? previousActivityTime)

@@ -72,7 +72,7 @@ namespace TimeTracking.Helpers
             {
                 classification = nativeResumeSignaled
                     ? ClockSkewClassification.LikelyHibernation
-                    : ClockSkewClassification.SuspectedManualClockAdvance;
+                    : ClockSkewClassification.UnexplainedForwardJump;
             }
             else
             {

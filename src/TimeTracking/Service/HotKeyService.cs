@@ -20,9 +20,9 @@ public static class HotKeyService
 
     public static void RegisterHotKey()
     {
-        Electron.GlobalShortcut.Register("CommandOrControl+Alt+K", () =>
+        Electron.GlobalShortcut.Register("CommandOrControl+Alt+K", async () =>
         {
-            if (Startup.Window.IsMinimizedAsync().Result)
+            if (await Startup.Window.IsMinimizedAsync())
             {
                 Startup.Window.Restore();
             }

@@ -54,7 +54,7 @@ namespace TimeTracking.Services
             }
 
             login.locale = newLocale;
-            _ = _localStoreProvider.SetLoginResult(login);
+            _localStoreProvider.SetLoginResult(login);
             _logger.LogInformation("User locale updated in LoginResults: " + login.locale);
         }
 

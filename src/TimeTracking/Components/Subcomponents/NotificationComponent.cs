@@ -5,6 +5,7 @@ using Microsoft.Extensions.Configuration;
 using TimeTracking.Helpers;
 using TimeTracking.Model;
 using TimeTracking.Services;
+using Notification = TimeTracking.Model.Notification;
 
 namespace TimeTracking.Components.Subcomponents
 {

@@ -77,9 +77,7 @@ namespace TimeTracking.QuartzScheduler.Schedulers
                         DateTime currentDayEndTime = DateTime.Now.Date.AddSeconds(-1);
                         _workingTimeService.StopTaskOnTime(
                             currentDayEndTime,
-                            FinishStatus.AutoFinishAfterSystemRestart,
-                            autoPause: true,
-                            IgnoreCantBeFinishedInTheFutureException: false);
+                            FinishStatus.AutoFinishAfterSystemRestart);
                         return true;
                     }).ConfigureAwait(false);
                 }
@@ -100,9 +98,7 @@ namespace TimeTracking.QuartzScheduler.Schedulers
                     {
                         _workingTimeService.StopTaskOnTime(
                             previousActivity.Value,
-                            FinishStatus.AutoFinishDueToUserInactivity,
-                            autoPause: true,
-                            IgnoreCantBeFinishedInTheFutureException: false);
+                            FinishStatus.AutoFinishDueToUserInactivity);
                         return true;
                     }).ConfigureAwait(false);
                 }

@@ -167,7 +167,7 @@ public class LongWorkingSessionGuardService : IDisposable
 
                     Startup.Window.Restore();
 
-                    _guardWindow = await _messageWindowFactory.CreateWindowAsync("LongWorkingSessionGuard", alwaysOnTop: true);
+                    _guardWindow = await _messageWindowFactory.CreateWindowAsync("LongWorkingSessionGuard", true);
                     return;
                 }
             }
@@ -221,7 +221,7 @@ public class LongWorkingSessionGuardService : IDisposable
             CurrentTaskTitle = taskToShow?.TaskNumberWithName ?? "#PREVIEW_001 | Podgląd okna LongWorkingSessionGuard";
             IsDelegation = taskToShow?.IsDelegation ?? false;
             Startup.Window?.Restore();
-            _guardWindow = await _messageWindowFactory.CreateWindowAsync("LongWorkingSessionGuard", alwaysOnTop: true);
+            _guardWindow = await _messageWindowFactory.CreateWindowAsync("LongWorkingSessionGuard", true);
             _guardWindow.OnClosed += () =>
             {
                 _guardWindow = null;
