@@ -5,7 +5,8 @@
 // the app asks for ("window <id> opened: <url>"), so that a person or a test opens that URL in a browser.
 // Standard input takes "press <accelerator>" (a global shortcut) and "tray <label>" (a tray menu click).
 // Settings (environment): ELECTRON_HOST_APP_DIR (the app's build output), ELECTRON_HOST_WEB_PORT,
-// ELECTRON_HOST_USER_DATA_DIR (like Electron's --user-data-dir).
+// ELECTRON_HOST_USER_DATA_DIR (like Electron's --user-data-dir), ELECTRON_HOST_LAUNCH_APP=0 (the app is started
+// by someone else, e.g. a test, with /electronPort=<the port logged at start>).
 const http = require('http');
 const fs = require('fs');
 const os = require('os');
@@ -135,6 +136,7 @@ server.listen(0, '127.0.0.1', async () => {
   const socketPort = server.address().port;
   const webPort = process.env.ELECTRON_HOST_WEB_PORT || await freePort();
   log(`listening on 127.0.0.1:${socketPort}, userData ${userData}`);
+  if (process.env.ELECTRON_HOST_LAUNCH_APP === '0') return;
   app = spawn('dotnet', [paths.exe, `/electronPort=${socketPort}`, `/electronWebPort=${webPort}`], { cwd: appDir, stdio: ['ignore', 'inherit', 'inherit'] });
   app.on('exit', (code) => {
     log(`app exited with code ${code}`);

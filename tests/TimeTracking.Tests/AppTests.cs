@@ -1,0 +1,422 @@
+using System.Reflection;
+using Microsoft.AspNetCore.Components.Authorization;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Quartz;
+using TimeTracking.Helpers;
+using TimeTracking.Model;
+using TimeTracking.Providers;
+using TimeTracking.QuartzScheduler.Schedulers;
+using TimeTracking.Scheduler;
+using TimeTracking.Services;
+using Xunit;
+using static TimeTracking.Tests.AppFixture;
+
+namespace TimeTracking.Tests;
+
+/// <summary>Jobs and rules run through the program's own services, as its Startup joins them.</summary>
+[Collection("app")]
+public class AppTests
+{
+    private readonly AppFixture app;
+
+    public AppTests(AppFixture app) => this.app = app;
+
+    private static object Call(object target, string method, params object[] args) =>
+        target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(target, args);
+
+    private T Create<T>(params (string Key, string Value)[] settings) => ActivatorUtilities.CreateInstance<T>(app.Services,
+        new ConfigurationBuilder().AddInMemoryCollection(settings.ToDictionary(s => s.Key, s => s.Value)).Build());
+
+    private string WaitForWindow(string page, int from) => app.Host.WaitForLine($@"window (\d+) opened: \S+/{page}$", from).Groups[1].Value;
+
+    /// <summary>Puts a running entry of one of anna's revisions into the local database, started at the given time.</summary>
+    private (WorkingTask Task, int Row) RunningTask(DateTime start, int revision = 1011, int taskId = 101)
+    {
+        var row = new WorkTime(app.Get<AppStateEventHelper>().UserLogin) { RevId = revision, TaskId = taskId, StartDate = start, StopDate = start };
+        using (var db = new Context())
+        {
+            db.WorkTime.Add(row);
+            db.SaveChanges();
+        }
+        var task = app.Get<TaskService>().GetTasksAsync().GetAwaiter().GetResult().Single(t => t.RevisionId == revision);
+        Assert.True(task.IsRunning);
+        return (task, row.Id);
+    }
+
+    private static WorkTime Row(int id) => WorkTimes().Single(w => w.Id == id);
+
+    /// <summary>Moves a midnight guard made by a test out of the way of the next tests (its timers keep running).</summary>
+    private static void Retire(MidnightContinuationGuardService guard)
+    {
+        typeof(MidnightContinuationGuardService).GetField("_promptBeforeMidnightOffset", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(guard, TimeSpan.Zero);
+        Call(guard, "SchedulePreMidnightTimer");
+    }
+
+    [Fact]
+    public async Task Job2_StoredTokenThatHasExpiredIsRefreshed()
+    {
+        await app.LoginAsync();
+        var store = app.Get<LocalStoreSQLiteProvider>();
+        var expired = store.LoginResult;
+        expired.access_token = "expired-" + expired.access_token;
+        expired.ExpireOn = DateTime.Now.AddMinutes(-1);
+        store.SetLoginResult(expired);
+
+        var state = await app.Get<AuthenticationStateProvider>().GetAuthenticationStateAsync();
+
+        Assert.True(state.User.Identity!.IsAuthenticated);
+        Assert.DoesNotContain("expired-", store.LoginResult.access_token);
+        Assert.True(store.LoginResult.ExpireOn > DateTime.Now);
+        Assert.NotEmpty(await app.Get<TaskService>().GetTasksAsync());
+    }
+
+    [Fact]
+    public async Task AuthService_WrongPasswordGivesTheServersErrorAndARefusedRefreshLogsOut()
+    {
+        var auth = app.Get<IAuthService>();
+        var wrong = await auth.Login(new LoginModel { Email = "anna@rennetia.local", Password = "nope" });
+        Assert.False(wrong.Successful);
+        Assert.Equal("Invalid username and password combination", wrong.error_description);
+
+        await app.LoginAsync();
+        var store = app.Get<LocalStoreSQLiteProvider>();
+        var used = store.LoginResult;
+        used.access_token = "other-" + used.access_token;
+        used.refresh_token = "used-up";
+        store.SetLoginResult(used);
+        await auth.RefreshToken();
+
+        Assert.False(app.Get<AppStateEventHelper>().IsUserLogin);
+        Assert.Null(store.LoginResult?.access_token);
+    }
+
+    [Fact]
+    public async Task Job5_StartSwitchAndStopArePushedToTheBackend()
+    {
+        await app.LoginAsync();
+        var tasks = await app.Get<TaskService>().GetTasksAsync();
+        var service = app.Get<WorkingTimeService>();
+        var testStart = DateTime.Now.AddSeconds(-1);
+        List<WorkTime> Rows() => WorkTimes().Where(w => w.StartDate >= testStart).ToList();
+
+        service.StartAndStopTask(tasks.Single(t => t.RevisionId == 1011), 0);
+        WaitUntil(() => Rows().Any(w => w.RevId == 1011 && w.ServerId > 0 && !w.IsStopped), because: "the start to be saved");
+        Thread.Sleep(1100);
+        service.StartAndStopTask(tasks.Single(t => t.RevisionId == 1041), 1);
+        WaitUntil(() => Rows().Any(w => w.RevId == 1041 && w.ServerId > 0), because: "the switch to be saved");
+        Thread.Sleep(1100);
+        service.StopTask(1, FinishStatus.FinishByUser);
+        WaitUntil(() => Rows().All(w => w.IsStopped && w.IsStoppedAndSync), because: "the stop to be saved");
+
+        var rows = Rows();
+        Assert.Equal(new[] { 1011, 1041 }, rows.Select(r => r.RevId));
+        Assert.All(rows, r => Assert.Equal((int)FinishStatus.FinishByUser, r.FinishStatus));
+        var saved = (await app.BackendAsync(HttpMethod.Get, $"api/working_time/fetch?dateFrom={DateTime.Today:yyyy-MM-dd}&own=1"))!.AsArray();
+        foreach (var row in rows)
+        {
+            var entry = saved.Single(e => (int)e!["id"]! == row.ServerId);
+            Assert.Equal((row.RevId, 1, row.StopDate.ToString("yyyy-MM-dd HH:mm:ss")), ((int)entry!["revisionId"]!, (int)entry["finished"]!, (string)entry["stopDateTime"]));
+        }
+        var report = await app.Get<WorkingTimePeriodicReportService>().GetWorkingTimePeriodicReportAsync();
+        Assert.True(report[0].TimeAmount >= TimeSpan.FromSeconds(2));
+    }
+
+    [Fact]
+    public async Task WorkingTimeService_ReverseSyncTakesTheServersEntriesAndStartupRecoveryClosesUnsavedOnes()
+    {
+        await app.LoginAsync();
+        var start = DateTime.Now.AddMinutes(-30);
+        var created = await app.BackendAsync(HttpMethod.Post, "api/working_time/save", new
+        {
+            working_time = new { revision = 1051, timeAmount = 600, startDateTime = $"{start:yyyy-MM-dd HH:mm:ss}", stopDateTime = $"{start.AddMinutes(10):yyyy-MM-dd HH:mm:ss}", finished = 1, status = 1 }
+        });
+        var unsavedStart = DateTime.Now.AddMinutes(-5);
+        using (var db = new Context())
+        {
+            db.WorkTime.Add(new WorkTime("anna@rennetia.local") { RevId = 1031, TaskId = 103, StartDate = unsavedStart, StopDate = unsavedStart.AddMinutes(2) });
+            db.SaveChanges();
+        }
+        var service = app.Get<WorkingTimeService>();
+        service.RequestImmediateReverseSync();
+
+        service.LastConf();
+
+        var fromServer = WorkTimes().Single(w => w.ServerId == (int)created!["id"]!);
+        Assert.Equal((1051, 105, true, 600), (fromServer.RevId, fromServer.TaskId, fromServer.IsStoppedAndSync, fromServer.TimeAmount));
+        var recovered = WorkTimes().Single(w => w.RevId == 1031);
+        Assert.Equal((true, 2, 120), (recovered.IsStopped, recovered.FinishStatus, recovered.TimeAmount));
+        Assert.True(recovered.ServerId > 0);
+    }
+
+    [Fact]
+    public async Task WorkingTimeService_ClosesDuplicateRunningRowsOfOneRevision()
+    {
+        await app.LoginAsync();
+        var start = DateTime.Now.AddMinutes(-3);
+        var older = new WorkTime("anna@rennetia.local") { RevId = 1021, TaskId = 102, ServerId = 7001, StartDate = start, StopDate = start, IsStartedAndSync = true };
+        var newer = new WorkTime("anna@rennetia.local") { RevId = 1021, TaskId = 102, ServerId = 7002, StartDate = start.AddMinutes(1), StopDate = start.AddMinutes(1), IsStartedAndSync = true };
+        using (var db = new Context())
+        {
+            db.WorkTime.AddRange(older, newer);
+            db.SaveChanges();
+        }
+
+        app.Get<WorkingTimeService>().LastConf();
+
+        Assert.Equal((true, 4), (Row(older.Id).IsStopped, Row(older.Id).FinishStatus));
+        Assert.False(Row(newer.Id).IsStopped);
+        app.Get<WorkingTimeService>().StopTask(0, FinishStatus.FinishByUser, synchronized: true);
+    }
+
+    [Fact]
+    public async Task TaskService_UpsertDeactivatesMissingTasksKeepsPinsAndTheHigherRunningTime()
+    {
+        const string piotr = "piotr@rennetia.local", password = "piotr123";
+        await app.LoginAsync(piotr, password);
+        var tasks = app.Get<TaskService>();
+        await tasks.GetTasksAsync();
+        Assert.True(await tasks.SetTaskPinnedAsync(204, true));
+        var start = DateTime.Now.AddMinutes(-1);
+        var working = new { revision = 2011, timeAmount = 0, startDateTime = $"{start:yyyy-MM-dd HH:mm:ss}", stopDateTime = $"{start:yyyy-MM-dd HH:mm:ss}", finished = 0, status = 0 };
+        var entry = await app.BackendAsync(HttpMethod.Post, "api/working_time/save", new { working_time = working }, piotr, password);
+        using (var db = new Context())
+        {
+            db.Tasks.Single(t => t.ServerRevisionId == 2011).WorkingTimeSeconds = 99999;
+            db.Tasks.Add(new WorkingTaskBase { ServerTaskId = 999, ServerRevisionId = 9991, TaskName = "Gone", LastSyncDateTime = DateTime.UtcNow });
+            db.SaveChanges();
+        }
+
+        var list = await tasks.GetTasksAsync();
+
+        Assert.DoesNotContain(list, t => t.RevisionId == 9991);
+        using (var db = new Context()) Assert.False(db.Tasks.Single(t => t.ServerRevisionId == 9991).IsActive);
+        Assert.True(list.Single(t => t.TaskId == 204).IsPinned);
+        var running = list.Single(t => t.RevisionId == 2011);
+        Assert.True(running.IsRunning);
+        Assert.Equal(start.ToString("g"), running.GetStartDateCorTimeCounting()?.ToString("g"));
+        Assert.Equal(TimeSpan.FromSeconds(99999), running.TotalTimeAmount);
+        await tasks.SetTaskPinnedAsync(204, false);
+        var stop = working with { timeAmount = 60, stopDateTime = $"{start.AddMinutes(1):yyyy-MM-dd HH:mm:ss}", finished = 1, status = 1 };
+        await app.BackendAsync(HttpMethod.Post, "api/working_time/save", new { working_time = new { id = (int)entry!["id"]!, stop.revision, stop.timeAmount, stop.startDateTime, stop.stopDateTime, stop.finished, stop.status } }, piotr, password);
+    }
+
+    [Fact]
+    public async Task TaskService_LocalRunningEntryWinsOverTheServersRunningState()
+    {
+        await app.LoginAsync();
+        var localStart = DateTime.Now.AddMinutes(-7);
+
+        var (task, _) = RunningTask(localStart, 1051, 105);
+
+        Assert.Equal(localStart.ToString("g"), task.GetStartDateCorTimeCounting()?.ToString("g"));
+        Assert.Single(await app.Get<TaskService>().GetLocalTasksAsync(), t => t.IsRunning);
+        app.Get<WorkingTimeService>().StopTask(0, FinishStatus.FinishByUser, synchronized: true);
+    }
+
+    [Fact]
+    public async Task Job6_NotificationsAreFetchedShownOnDesktopMarkedAndRefreshedEveryMinute()
+    {
+        await app.LoginAsync();
+        typeof(NotificationService).GetField("_notificationRoot", BindingFlags.Static | BindingFlags.NonPublic)!.SetValue(null, null);
+        var service = app.Get<NotificationService>();
+        var from = app.Host.Lines.Length;
+
+        var items = await service.GetNotificationsAsync();
+
+        Assert.Equal(new[] { 501, 502, 503, 504 }, items.Select(n => n.Id).Order());
+        app.Host.WaitForLine(@"notification: REMINDER \| Deadline \| Urgent bracket is due tomorrow", from);
+        Assert.DoesNotContain(app.Host.Lines.Skip(from), l => l.Contains("notification: ACTIVITY"));
+
+        Assert.True(await service.SetNotificationAsUnread(503));
+        from = app.Host.Lines.Length;
+        await service.GetNotificationsAsync();
+        app.Host.WaitForLine(@"notification: ACTIVITY \| Task delegated", from);
+        Assert.True(await service.SetNotificationAsRead(503));
+        Assert.True(await service.SetNotificationAsRead(501));
+        Assert.Equal(1, (int)(await app.BackendAsync(HttpMethod.Post, "api/notifications/fetch"))!["items"]!.AsArray().Single(n => (int)n!["id"]! == 501)!["checked"]!);
+        await service.SetNotificationAsUnread(501);
+
+        var refreshed = 0;
+        app.Get<AppStateEventHelper>().OnNotificationRefreshNeeded += () => refreshed++;
+        var schedule = app.Services.GetServices<JobSchedule>().Single(s => s.JobType == typeof(NotificationRefreshJob));
+        await ((IJob)app.Get<NotificationRefreshJob>()).Execute(null!);
+        Assert.Equal("0 * * * * ? *", schedule.CronExpression);
+        Assert.Equal(1, refreshed);
+    }
+
+    [Fact]
+    public async Task Job7_LongWorkingSessionGuardOpensItsWindowAfterTheLimit()
+    {
+        await app.LoginAsync();
+        var (_, row) = RunningTask(DateTime.Now.AddSeconds(-2));
+        using var guard = Create<LongWorkingSessionGuardService>(("LongWorkingSessionLimitHours", "0.001"));
+        var from = app.Host.Lines.Length;
+
+        app.Get<AppStateEventHelper>().SetIsWorkTimeCountingState(true, true);
+
+        var window = WaitForWindow("LongWorkingSessionGuard", from);
+        Assert.Equal("WB-101 rev.2 | Frame drawing", guard.CurrentTaskTitle);
+        app.Get<WorkingTimeService>().StopFromActivityMonitorWindow(stopByUser: false, isDelegation: false);
+        app.Get<AppStateEventHelper>().SetIsWorkTimeCountingState(false);
+        guard.CloseGuardWindow();
+        app.Host.WaitForLine($"window {window} closed", from);
+        Assert.Equal((true, (int)FinishStatus.AutoFinishDueToUserInactivity), (Row(row).IsStopped, Row(row).FinishStatus));
+    }
+
+    [Fact]
+    public async Task Job7_WorkWithoutTimeRegisterGuardOpensWhenSignedInWithoutARunningTask()
+    {
+        await app.LoginAsync();
+        var guard = Create<WorkWithoutTimeRegisterGuardService>();
+        var timerTime = typeof(WorkWithoutTimeRegisterGuardService).GetField("timerTime", BindingFlags.Instance | BindingFlags.NonPublic)!;
+        timerTime.SetValue(guard, 300.0);
+        var from = app.Host.Lines.Length;
+
+        app.Get<AppStateEventHelper>().SetIsWorkTimeCountingState(false, true);
+
+        var window = WaitForWindow("WorkWithoutTimeRegisterGuard", from);
+        timerTime.SetValue(guard, 1e9);
+        app.Get<AppStateEventHelper>().SetIsWorkTimeCountingState(true);
+        guard.CloseGuardWindow();
+        app.Host.WaitForLine($"window {window} closed", from);
+        app.Get<AppStateEventHelper>().SetIsWorkTimeCountingState(false);
+    }
+
+    /// <summary>The prompt before midnight for a task running since the given minutes before the last midnight
+    /// (each test its own start: rows of one revision with one start are one entry to the program).</summary>
+    private (MidnightContinuationGuardService Guard, int Row, string Window, int From) MidnightPrompt(int minutesBeforeMidnight)
+    {
+        var (_, row) = RunningTask(DateTime.Today.AddMinutes(-minutesBeforeMidnight));
+        var guard = Create<MidnightContinuationGuardService>(("MidnightGuardPromptMinutes", "1440"), ("MidnightGuardAutoContinueIfStartedWithinMinutes", "0"));
+        var from = app.Host.Lines.Length;
+        Call(guard, "PreMidnightTimer_Elapsed", null, null);
+        var window = WaitForWindow("MidnightContinuationGuard", from);
+        app.Host.WaitForLine($@"event browserWindowFocus \[{window}\]", from);
+        Assert.Equal(("WB-101 rev.2 | Frame drawing", false), (guard.CurrentTaskTitle, guard.IsPostMidnightSummary));
+        return (guard, row, window, from);
+    }
+
+    [Fact]
+    public async Task Job7_MidnightGuard_DeclineStopsTheTaskNow()
+    {
+        await app.LoginAsync();
+        var (guard, row, window, from) = MidnightPrompt(60);
+
+        guard.DeclineContinuation();
+
+        app.Host.WaitForLine($"window {window} closed", from);
+        Assert.Equal((true, (int)FinishStatus.FinishByUser), (Row(row).IsStopped, Row(row).FinishStatus));
+        Assert.True(Row(row).StopDate > DateTime.Today);
+        Retire(guard);
+    }
+
+    [Fact]
+    public async Task Job7_MidnightGuard_ConfirmedTaskContinuesFromMidnight()
+    {
+        await app.LoginAsync();
+        var (guard, row, window, from) = MidnightPrompt(70);
+
+        guard.ConfirmContinuation();
+        app.Host.WaitForLine($"window {window} closed", from);
+        Call(guard, "FinalizeAtMidnight", false);
+
+        Assert.Equal((true, (int)FinishStatus.FinishByUser, DateTime.Today.AddSeconds(-1)), (Row(row).IsStopped, Row(row).FinishStatus, Row(row).StopDate));
+        Assert.Single(WorkTimes(), w => w.Id > row && w.RevId == 1011 && !w.IsStopped && w.StartDate == DateTime.Today);
+        Assert.False(guard.IsPostMidnightSummary);
+        Retire(guard);
+        app.Get<WorkingTimeService>().StopTask(0, FinishStatus.FinishByUser, synchronized: true);
+        app.Get<AppStateEventHelper>().SetIsWorkTimeCountingState(false);
+    }
+
+    [Fact]
+    public async Task Job7_MidnightGuard_UnansweredPromptClosesTheDayAndShowsTheSummary()
+    {
+        await app.LoginAsync();
+        var (guard, row, prompt, from) = MidnightPrompt(80);
+
+        Call(guard, "FinalizeAtMidnight", false);
+
+        app.Host.WaitForLine($"window {prompt} closed", from);
+        var summary = app.Host.WaitForLine($@"window (?!{prompt}\b)(\d+) opened: \S+/MidnightContinuationGuard$", from).Groups[1].Value;
+        Assert.Equal((true, (int)FinishStatus.AutoFinishDueToUserInactivity, DateTime.Today.AddSeconds(-1)), (Row(row).IsStopped, Row(row).FinishStatus, Row(row).StopDate));
+        Assert.Equal((true, DateTime.Today.AddDays(1).AddSeconds(-1)), (guard.IsPostMidnightSummary, guard.CurrentTaskStopDate));
+        Assert.DoesNotContain(WorkTimes(), w => w.Id > row && !w.IsStopped);
+        app.Host.WaitForLine($@"event browserWindowFocus \[{summary}\]", from);
+        guard.CloseGuardWindow();
+        app.Host.WaitForLine($"window {summary} closed", from);
+        Retire(guard);
+    }
+
+    [Theory]
+    [InlineData(-40, FinishStatus.AutoFinishDueToHibernation, "Guard.HibernationDetected")]
+    [InlineData(-600, FinishStatus.AutoFinishDueToClocksDifferences, "Guard.SystemClockChanged")]
+    public async Task Job7_HibernationGuardStopsTheTaskAtTheLastGoodTime(int wallSeconds, FinishStatus status, string reason)
+    {
+        await app.LoginAsync();
+        var (_, row) = RunningTask(DateTime.Now.AddMinutes(-20).AddSeconds(wallSeconds));
+        using var guard = Create<HibernationGuardService>();
+        var lastGood = DateTime.UtcNow.AddSeconds(wallSeconds);
+        typeof(HibernationGuardService).GetField("_lastCheckpoint", BindingFlags.Instance | BindingFlags.NonPublic)!
+            .SetValue(guard, new ClockCheckpoint(lastGood, Environment.TickCount64));
+        var from = app.Host.Lines.Length;
+
+        Call(guard, "EvaluateCheckpoint", ClockCheckpoint.Capture(), false);
+
+        var window = WaitForWindow("HibernationGuard", from);
+        Assert.Equal((true, (int)status, lastGood.ToLocalTime().ToString("T")), (Row(row).IsStopped, Row(row).FinishStatus, Row(row).StopDate.ToString("T")));
+        Assert.Equal((reason, true), (guard.Reason, guard.HasWorkTimeFinished));
+        app.Host.WaitForLine($@"event browserWindowFocus \[{window}\]", from);
+        guard.CloseGuardWindow();
+        app.Host.WaitForLine($"window {window} closed", from);
+    }
+
+    [Fact]
+    public async Task Job7_MissingTaskMessageShowsTheTaskThatIsNoLongerAvailable()
+    {
+        await app.LoginAsync();
+        var (task, _) = RunningTask(DateTime.Now.AddMinutes(-4));
+        var service = app.Get<MissingTaskMessageService>();
+        var from = app.Host.Lines.Length;
+
+        service.ShowMessage(task);
+
+        var window = WaitForWindow("MissingTaskMessage", from);
+        Assert.Equal((task.TaskNumberWithName, task.startDate), (service.CurrentTaskTitle, (DateTime?)service.CurrentTaskStartDate));
+        service.CloseGuardWindow();
+        app.Host.WaitForLine($"window {window} closed", from);
+        app.Get<WorkingTimeService>().StopTask(0, FinishStatus.FinishByUser, synchronized: true);
+    }
+
+    [Fact]
+    public async Task Job7_MidnightJobWatchdogClosesAForgottenTaskAtTheEndOfYesterday()
+    {
+        await app.LoginAsync();
+        var (_, row) = RunningTask(DateTime.Today.AddHours(-2));
+        var dayChanged = 0;
+        app.Get<AppStateEventHelper>().OnDayChanged += () => dayChanged++;
+
+        await ((IJob)app.Get<MidnigthWorkTimeSchitchService>()).Execute(null!);
+
+        Assert.Equal(1, dayChanged);
+        if (DateTime.Now.TimeOfDay > TimeSpan.FromMinutes(5))
+        {
+            Assert.Equal((true, (int)FinishStatus.AutoFinishAfterSystemRestart, DateTime.Today.AddSeconds(-1)), (Row(row).IsStopped, Row(row).FinishStatus, Row(row).StopDate));
+        }
+        app.Get<WorkingTimeService>().StopTask(0, FinishStatus.FinishByUser, synchronized: true);
+    }
+
+    [Fact]
+    public async Task Job10_ProfileIsSyncedOnLoginAndItsLocaleKept()
+    {
+        await app.LoginAsync("piotr@rennetia.local", "piotr123");
+        var store = app.Get<LocalStoreSQLiteProvider>();
+        WaitUntil(() => store.LoginResult?.locale == "pl", because: "piotr's locale");
+        var profile = await app.Get<UserProfileService>().GetUserProfileAsync();
+        Assert.EndsWith("/avatars/2.png", profile.AvatarUri);
+
+        await app.LoginAsync();
+        WaitUntil(() => store.LoginResult?.locale == "en", because: "anna's locale");
+        Assert.EndsWith("/avatars/1.png", (await app.Get<UserProfileService>().RefreshUserProfileFromApiAsync()).AvatarUri);
+    }
+}
