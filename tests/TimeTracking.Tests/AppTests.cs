@@ -28,18 +28,30 @@ public class AppTests
     private T Create<T>(params (string Key, string Value)[] settings) => ActivatorUtilities.CreateInstance<T>(app.Services,
         new ConfigurationBuilder().AddInMemoryCollection(settings.ToDictionary(s => s.Key, s => s.Value)).Build());
 
-    private string WaitForWindow(string page, int from) => app.Host.WaitForLine($@"window (\d+) opened: \S+/{page}$", from).Groups[1].Value;
-
-    /// <summary>Puts a running entry of one of anna's revisions into the local database, started at the given time.</summary>
-    private (WorkingTask Task, int Row) RunningTask(DateTime start, int revision = 1011, int taskId = 101)
+    /// <summary>Waits until the program has opened (and focused) a window of the page; returns its id.</summary>
+    private string WaitForWindow(string page, int from)
     {
-        var row = new WorkTime(app.Get<AppStateEventHelper>().UserLogin) { RevId = revision, TaskId = taskId, StartDate = start, StopDate = start };
+        var window = app.Host.WaitForLine($@"window (\d+) opened: \S+/{page}$", from).Groups[1].Value;
+        app.Host.WaitForLine($@"event browserWindowFocus \[{window}\]", from);
+        return window;
+    }
+
+    /// <summary>A task of anna's started at the given time and saved, as the program keeps it: an entry on the backend
+    /// and its running row in the local database.</summary>
+    private async Task<(WorkingTask Task, int Row)> RunningTask(DateTime start, int revision = 1011, int taskId = 101)
+    {
+        var at = start.ToString("yyyy-MM-dd HH:mm:ss");
+        var entry = await app.BackendAsync(HttpMethod.Post, "api/working_time/save", new { working_time = new { revision, timeAmount = 0, startDateTime = at, stopDateTime = at, finished = 0, status = 0 } });
+        var row = new WorkTime(app.Get<AppStateEventHelper>().UserLogin)
+        {
+            RevId = revision, TaskId = taskId, ServerId = (int)entry!["id"]!, StartDate = start, StopDate = start, IsStartedAndSync = true, LastSyncDateTime = DateTime.UtcNow
+        };
         using (var db = new Context())
         {
             db.WorkTime.Add(row);
             db.SaveChanges();
         }
-        var task = app.Get<TaskService>().GetTasksAsync().GetAwaiter().GetResult().Single(t => t.RevisionId == revision);
+        var task = (await app.Get<TaskService>().GetTasksAsync()).Single(t => t.RevisionId == revision);
         Assert.True(task.IsRunning);
         return (task, row.Id);
     }
@@ -206,11 +218,15 @@ public class AppTests
     {
         await app.LoginAsync();
         var localStart = DateTime.Now.AddMinutes(-7);
+        using (var db = new Context())
+        {
+            db.WorkTime.Add(new WorkTime("anna@rennetia.local") { RevId = 1051, TaskId = 105, StartDate = localStart, StopDate = localStart });
+            db.SaveChanges();
+        }
 
-        var (task, _) = RunningTask(localStart, 1051, 105);
+        var task = Assert.Single(await app.Get<TaskService>().GetLocalTasksAsync(), t => t.IsRunning);
 
-        Assert.Equal(localStart.ToString("g"), task.GetStartDateCorTimeCounting()?.ToString("g"));
-        Assert.Single(await app.Get<TaskService>().GetLocalTasksAsync(), t => t.IsRunning);
+        Assert.Equal((1051, localStart.ToString("g")), (task.RevisionId, task.GetStartDateCorTimeCounting()?.ToString("g")));
         app.Get<WorkingTimeService>().StopTask(0, FinishStatus.FinishByUser, synchronized: true);
     }
 
@@ -249,7 +265,7 @@ public class AppTests
     public async Task Job7_LongWorkingSessionGuardOpensItsWindowAfterTheLimit()
     {
         await app.LoginAsync();
-        var (_, row) = RunningTask(DateTime.Now.AddSeconds(-2));
+        var (_, row) = await RunningTask(DateTime.Now.AddSeconds(-2));
         using var guard = Create<LongWorkingSessionGuardService>(("LongWorkingSessionLimitHours", "0.001"));
         var from = app.Host.Lines.Length;
 
@@ -285,14 +301,13 @@ public class AppTests
 
     /// <summary>The prompt before midnight for a task running since the given minutes before the last midnight
     /// (each test its own start: rows of one revision with one start are one entry to the program).</summary>
-    private (MidnightContinuationGuardService Guard, int Row, string Window, int From) MidnightPrompt(int minutesBeforeMidnight)
+    private async Task<(MidnightContinuationGuardService Guard, int Row, string Window, int From)> MidnightPrompt(int minutesBeforeMidnight)
     {
-        var (_, row) = RunningTask(DateTime.Today.AddMinutes(-minutesBeforeMidnight));
+        var (_, row) = await RunningTask(DateTime.Today.AddMinutes(-minutesBeforeMidnight));
         var guard = Create<MidnightContinuationGuardService>(("MidnightGuardPromptMinutes", "1440"), ("MidnightGuardAutoContinueIfStartedWithinMinutes", "0"));
         var from = app.Host.Lines.Length;
         Call(guard, "PreMidnightTimer_Elapsed", null, null);
         var window = WaitForWindow("MidnightContinuationGuard", from);
-        app.Host.WaitForLine($@"event browserWindowFocus \[{window}\]", from);
         Assert.Equal(("WB-101 rev.2 | Frame drawing", false), (guard.CurrentTaskTitle, guard.IsPostMidnightSummary));
         return (guard, row, window, from);
     }
@@ -301,7 +316,7 @@ public class AppTests
     public async Task Job7_MidnightGuard_DeclineStopsTheTaskNow()
     {
         await app.LoginAsync();
-        var (guard, row, window, from) = MidnightPrompt(60);
+        var (guard, row, window, from) = await MidnightPrompt(60);
 
         guard.DeclineContinuation();
 
@@ -315,7 +330,7 @@ public class AppTests
     public async Task Job7_MidnightGuard_ConfirmedTaskContinuesFromMidnight()
     {
         await app.LoginAsync();
-        var (guard, row, window, from) = MidnightPrompt(70);
+        var (guard, row, window, from) = await MidnightPrompt(70);
 
         guard.ConfirmContinuation();
         app.Host.WaitForLine($"window {window} closed", from);
@@ -333,7 +348,7 @@ public class AppTests
     public async Task Job7_MidnightGuard_UnansweredPromptClosesTheDayAndShowsTheSummary()
     {
         await app.LoginAsync();
-        var (guard, row, prompt, from) = MidnightPrompt(80);
+        var (guard, row, prompt, from) = await MidnightPrompt(80);
 
         Call(guard, "FinalizeAtMidnight", false);
 
@@ -354,7 +369,7 @@ public class AppTests
     public async Task Job7_HibernationGuardStopsTheTaskAtTheLastGoodTime(int wallSeconds, FinishStatus status, string reason)
     {
         await app.LoginAsync();
-        var (_, row) = RunningTask(DateTime.Now.AddMinutes(-20).AddSeconds(wallSeconds));
+        var (_, row) = await RunningTask(DateTime.Now.AddMinutes(-20).AddSeconds(wallSeconds));
         using var guard = Create<HibernationGuardService>();
         var lastGood = DateTime.UtcNow.AddSeconds(wallSeconds);
         typeof(HibernationGuardService).GetField("_lastCheckpoint", BindingFlags.Instance | BindingFlags.NonPublic)!
@@ -366,7 +381,6 @@ public class AppTests
         var window = WaitForWindow("HibernationGuard", from);
         Assert.Equal((true, (int)status, lastGood.ToLocalTime().ToString("T")), (Row(row).IsStopped, Row(row).FinishStatus, Row(row).StopDate.ToString("T")));
         Assert.Equal((reason, true), (guard.Reason, guard.HasWorkTimeFinished));
-        app.Host.WaitForLine($@"event browserWindowFocus \[{window}\]", from);
         guard.CloseGuardWindow();
         app.Host.WaitForLine($"window {window} closed", from);
     }
@@ -375,7 +389,7 @@ public class AppTests
     public async Task Job7_MissingTaskMessageShowsTheTaskThatIsNoLongerAvailable()
     {
         await app.LoginAsync();
-        var (task, _) = RunningTask(DateTime.Now.AddMinutes(-4));
+        var (task, _) = await RunningTask(DateTime.Now.AddMinutes(-4));
         var service = app.Get<MissingTaskMessageService>();
         var from = app.Host.Lines.Length;
 
@@ -392,7 +406,7 @@ public class AppTests
     public async Task Job7_MidnightJobWatchdogClosesAForgottenTaskAtTheEndOfYesterday()
     {
         await app.LoginAsync();
-        var (_, row) = RunningTask(DateTime.Today.AddHours(-2));
+        var (_, row) = await RunningTask(DateTime.Today.AddHours(-2));
         var dayChanged = 0;
         app.Get<AppStateEventHelper>().OnDayChanged += () => dayChanged++;
 

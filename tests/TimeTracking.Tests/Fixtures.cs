@@ -38,12 +38,23 @@ public sealed class AppFixture : IDisposable
 
     public T Get<T>() => Services.GetRequiredService<T>();
 
-    /// <summary>Signs in through the program's own AuthService and stops what a previous test left running.</summary>
+    /// <summary>Signs in through the program's own AuthService and stops what a previous test left running, here and on the backend.</summary>
     public async Task LoginAsync(string user = "anna@rennetia.local", string password = "anna123")
     {
+        // The program synchronises in the background after each start and stop; a reverse sync still under way from
+        // the previous test would apply a snapshot taken before this test's entries.
+        Thread.Sleep(1000);
         var result = await Get<IAuthService>().Login(new LoginModel { Email = user, Password = password });
         Assert.True(result.Successful, result.error_description);
         Get<WorkingTimeService>().StopTask(0, FinishStatus.FinishByUser, synchronized: true);
+        var saved = await BackendAsync(HttpMethod.Get, $"api/working_time/fetch?dateFrom={DateTime.Today.AddDays(-5):yyyy-MM-dd}&own=1", null, user, password);
+        foreach (var entry in saved!.AsArray().Where(e => (int)e!["finished"]! == 0))
+        {
+            await BackendAsync(HttpMethod.Post, "api/working_time/save", new
+            {
+                working_time = new { id = (int)entry!["id"]!, revision = (int)entry["revisionId"]!, timeAmount = 1, startDateTime = (string)entry["startDateTime"], stopDateTime = (string)entry["startDateTime"], finished = 1, status = 1 }
+            }, user, password);
+        }
     }
 
     /// <summary>Calls the backend stand-in directly, as another client of the same user would.</summary>

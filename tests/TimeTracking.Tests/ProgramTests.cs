@@ -129,10 +129,45 @@ public class ProgramTests
         await page.WaitForFunctionAsync("() => document.querySelectorAll('.task-item').length == 1");
         Assert.Contains("Rama maszyny", await TextAsync(page, ".task-item"));
         await ClickAsync(page, ".app-main-filters-container button", "Wszystkie");
+        await page.EvaluateExpressionAsync("""
+            window.seen = [];
+            new MutationObserver(() => {
+                if (document.querySelector('.refresh-btn.loading')) window.seen.push('button');
+                if (document.querySelector('.app-main-footer-container').innerText.includes('Ładowanie...')) window.seen.push('footer');
+            }).observe(document.body, { subtree: true, attributes: true, childList: true, characterData: true })
+            """);
         await page.ClickAsync(".refresh-btn");
-        await page.WaitForSelectorAsync(".refresh-btn.loading");
-        await page.WaitForSelectorAsync(".refresh-btn:not(.loading)");
+        await page.WaitForFunctionAsync("() => window.seen.includes('button') && window.seen.includes('footer') && !document.querySelector('.refresh-btn.loading')");
         Assert.Equal(5, await CountAsync(page, ".task-item"));
+        Assert.Equal("", await TextAsync(page, ".app-main-footer-container"));
+    }
+
+    [Fact]
+    public async Task NotificationList_FiltersMarksReadAndUnreadMarksAllAndOpensInTheBrowser()
+    {
+        var page = await program.SignedInAsync();
+        await WaitForTextAsync(page, "Nowy komentarz");
+        await page.ClickAsync(".notification-top-bar-container");
+        await ClickAsync(page, ".filters-container button", "PRZYPOMNIENIE");
+        await page.WaitForFunctionAsync("() => document.querySelectorAll('.notification-item').length == 1");
+        Assert.Contains("Termin", await TextAsync(page, ".notifications-list-container"));
+        await ClickAsync(page, ".filters-container button", "AKTYWNOŚĆ");
+        await WaitForTextAsync(page, "Nowy komentarz");
+        Assert.DoesNotContain("Termin", await TextAsync(page, ".notifications-list-container"));
+        await ClickAsync(page, ".filters-container button", "Wszystkie");
+        await page.WaitForFunctionAsync("() => document.querySelectorAll('.notification-item').length == 2");
+
+        await page.ClickAsync(".notification-item.unread .icon-type");
+        await page.WaitForFunctionAsync("() => document.querySelectorAll('.notification-item.unread').length == 0");
+        await page.ClickAsync(".notification-item .icon-type");
+        await page.WaitForFunctionAsync("() => document.querySelectorAll('.notification-item.unread').length == 1");
+        await page.ClickAsync(".mark-all");
+        await page.WaitForFunctionAsync("() => document.querySelectorAll('.notification-item.unread').length == 0");
+        Assert.Contains("0 nieprzeczytanych", await TextAsync(page, ".notification-top-bar-container"));
+
+        var from = program.Host.Lines.Length;
+        await ClickAsync(page, ".notification-item .name-cnt", "Nowy komentarz");
+        program.Host.WaitForLine(@"open external: http://127\.0\.0\.1:\d+/dashboard\?task=201&revision=2011&item=9101$", from);
     }
 
     [Fact]
