@@ -135,6 +135,25 @@ public class AppTests
     }
 
     [Fact]
+    public async Task WorkingTimePeriodicReportService_KeepsTheLastGoodFiguresWhenTheBackendFails()
+    {
+        await app.LoginAsync();
+        var service = app.Get<WorkingTimePeriodicReportService>();
+        var good = await service.GetWorkingTimePeriodicReportAsync(allowRunning: false);
+        Assert.True(service.HasFreshStatistics);
+        Assert.Equal(TimeSpan.FromHours(-168), good[4].MonthBaseTime);
+
+        var store = app.Get<LocalStoreSQLiteProvider>();
+        var refused = store.LoginResult;
+        (refused.access_token, refused.refresh_token) = ("refused", "refused");
+        store.SetLoginResult(refused);
+        var fallback = await service.GetWorkingTimePeriodicReportAsync(allowRunning: false);
+
+        Assert.False(service.HasFreshStatistics);
+        Assert.Equal(good.Select(r => (r.TimeAmount, r.MonthBaseTime)), fallback.Select(r => (r.TimeAmount, r.MonthBaseTime)));
+    }
+
+    [Fact]
     public async Task WorkingTimeService_ReverseSyncTakesTheServersEntriesAndStartupRecoveryClosesUnsavedOnes()
     {
         await app.LoginAsync();
