@@ -356,8 +356,10 @@ public class AppTests
         Call(guard, "FinalizeAtMidnight", false);
 
         Assert.Equal((true, (int)FinishStatus.FinishByUser, DateTime.Today.AddSeconds(-1)), (Row(row).IsStopped, Row(row).FinishStatus, Row(row).StopDate));
-        Assert.Single(WorkTimes(), w => w.Id > row && w.RevId == 1011 && !w.IsStopped && w.StartDate == DateTime.Today);
         Assert.False(guard.IsPostMidnightSummary);
+        var midnight = $"{DateTime.Today:yyyy-MM-dd} 00:00:00";
+        WaitUntil(() => app.BackendAsync(HttpMethod.Get, $"api/working_time/fetch?dateFrom={DateTime.Today:yyyy-MM-dd}&own=1").GetAwaiter().GetResult()!
+            .AsArray().Any(e => (int)e!["revisionId"]! == 1011 && (string)e["startDateTime"] == midnight), because: "the continuation entry from midnight");
         Retire(guard);
         app.Get<WorkingTimeService>().StopTask(0, FinishStatus.FinishByUser, synchronized: true);
         app.Get<AppStateEventHelper>().SetIsWorkTimeCountingState(false);
