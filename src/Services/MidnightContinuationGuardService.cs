@@ -223,8 +223,7 @@ namespace TimeTracking.Services
                 // MidnightGuardAutoContinueIfStartedWithinMinutes, do NOT prompt the user - just
                 // auto-continue through midnight (same path as when the user confirms Yes) and schedule
                 // the deadline for a normal midnight finalize.
-                DateTime midnight = now.Date.AddDays(1);
-                DateTime autoContinueThresholdStart = midnight - _autoContinueNoPromptThreshold;
+                DateTime autoContinueThresholdStart = now - _autoContinueNoPromptThreshold;
                 bool startedWithinNoPromptWindow =
                     runningTask.startDate.HasValue && runningTask.startDate.Value >= autoContinueThresholdStart;
 
@@ -587,6 +586,7 @@ namespace TimeTracking.Services
                 }
 
                 _logger.LogInformation("MidnightContinuationGuardService: showing guard window");
+                CloseGuardWindowUi();
 
                 _guardWindow = await Electron.WindowManager.CreateWindowAsync(options, viewPath);
                 _guardWindow.Focus();

@@ -38,12 +38,12 @@ namespace TimeTracking.Services
                     this.CurrentTaskTitle = task.TaskNumberWithName;
 
                     _logger.LogInformation("SHOW MissingTaskMessage window");
-                    _guardWindow = await _messageWindowFactory.CreateWindowAsync("MissingTaskMessage", true);
+                    _guardWindow = await _messageWindowFactory.CreateWindowAsync("MissingTaskMessage");
                 }
             }
             catch (Exception ex)
             {
-                _logger.LogError("Error on show MissingTaskMessage " + ex.Message, ex);
+                _logger.LogError(ex, "Error on show MissingTaskMessage " + ex.Message);
             }
         }
 

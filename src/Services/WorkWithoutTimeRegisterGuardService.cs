@@ -70,7 +70,7 @@ namespace TimeTracking.Services
             {
                 _logger.LogInformation("SHOW WorkWithoutTimeRegisterGuardService window");
                 Startup.Window.Restore();
-                _guardWindow = await _messageWindowFactory.CreateWindowAsync("WorkWithoutTimeRegisterGuard", true);
+                _guardWindow = await _messageWindowFactory.CreateWindowAsync("WorkWithoutTimeRegisterGuard");
             }
             _timer.Start();
         }

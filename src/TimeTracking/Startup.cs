@@ -303,11 +303,6 @@ namespace TimeTracking
                     Window.Reload();
                 });
 
-                if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows) || RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
-                {
-                    Electron.App.Ready += async () => { await CheckUpdateAfterAppIsReady().ConfigureAwait(false); };
-                }
-
                 Window.SetSize(Width, Height);
             });
 

@@ -3,7 +3,8 @@
 // the app's socket.io bridge on a loopback port, launches the app the way Electron.NET does
 // (/electronPort=N /electronWebPort=M), answers the bridge calls the app awaits and logs every window
 // the app asks for ("window <id> opened: <url>"), so that a person or a test opens that URL in a browser.
-// Standard input takes "press <accelerator>" (a global shortcut) and "tray <label>" (a tray menu click).
+// Standard input takes "press <accelerator>" (a global shortcut), "tray <label>" (a tray menu click) and
+// "close <window id>" (a person closes the window).
 // Settings (environment): ELECTRON_HOST_APP_DIR (the app's build output), ELECTRON_HOST_WEB_PORT,
 // ELECTRON_HOST_USER_DATA_DIR (like Electron's --user-data-dir), ELECTRON_HOST_LAUNCH_APP=0 (the app is started
 // by someone else, e.g. a test, with /electronPort=<the port logged at start>).
@@ -118,8 +119,10 @@ readline.createInterface({ input: process.stdin }).on('line', (line) => {
     if (!item) return log(`no tray item ${arg}`);
     log(`tray item clicked: ${arg}`);
     socket.emit('trayMenuItemClicked', item.id);
+  } else if (command === 'close') {
+    closeWindow(Number(arg));
   } else {
-    log('commands: press <accelerator> | tray <label>');
+    log('commands: press <accelerator> | tray <label> | close <window id>');
   }
 });
 

@@ -1,8 +1,11 @@
 using System.Reflection;
 using Microsoft.AspNetCore.Components.Authorization;
+using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 using Quartz;
+using TimeTracking.Components;
 using TimeTracking.Helpers;
 using TimeTracking.Model;
 using TimeTracking.Providers;
@@ -139,7 +142,14 @@ public class AppTests
     {
         await app.LoginAsync();
         var service = app.Get<WorkingTimePeriodicReportService>();
+        var lastWeek = DateTime.Today.AddDays(-(((int)DateTime.Today.DayOfWeek + 6) % 7) - 3).AddHours(9);
+        await app.BackendAsync(HttpMethod.Post, "api/working_time/save", new { working_time = new { revision = 1021, timeAmount = 7200, startDateTime = $"{lastWeek:yyyy-MM-dd HH:mm:ss}", stopDateTime = $"{lastWeek.AddHours(2):yyyy-MM-dd HH:mm:ss}", finished = 1, status = 1 } });
+        await RunningTask(DateTime.Now.AddMinutes(-10));
+        var running = await service.GetWorkingTimePeriodicReportAsync();
         var good = await service.GetWorkingTimePeriodicReportAsync(allowRunning: false);
+        // "1 week ago" is shown as not running: the running task takes nothing off it.
+        Assert.Equal((good[2].TimeAmount, false), (running[2].TimeAmount, running[2].IsRunning));
+        Assert.True(running[1].IsRunning);
         Assert.True(service.HasFreshStatistics);
         Assert.Equal(TimeSpan.FromHours(-168), good[4].MonthBaseTime);
 
@@ -292,6 +302,10 @@ public class AppTests
 
         var window = WaitForWindow("LongWorkingSessionGuard", from);
         Assert.Equal("WB-101 rev.2 | Frame drawing", guard.CurrentTaskTitle);
+        Thread.Sleep(1000); // a person reads the prompt, then closes its window
+        from = app.Host.Lines.Length;
+        app.Host.Send($"close {window}");
+        window = WaitForWindow("LongWorkingSessionGuard", from);
         app.Get<WorkingTimeService>().StopFromActivityMonitorWindow(stopByUser: false, isDelegation: false);
         app.Get<AppStateEventHelper>().SetIsWorkTimeCountingState(false);
         guard.CloseGuardWindow();
@@ -336,9 +350,12 @@ public class AppTests
     {
         await app.LoginAsync();
         var (guard, row, window, from) = await MidnightPrompt(60);
+        var task = app.Get<TaskService>().GetAnyRunningTask();
+        var counted = task.TotalTimeAmount + task.CurrentTimeAmount;
 
         guard.DeclineContinuation();
 
+        Assert.InRange(task.TotalTimeAmount - counted, TimeSpan.Zero, TimeSpan.FromSeconds(5));
         app.Host.WaitForLine($"window {window} closed", from);
         Assert.Equal((true, (int)FinishStatus.FinishByUser), (Row(row).IsStopped, Row(row).FinishStatus));
         Assert.True(Row(row).StopDate > DateTime.Today);
@@ -439,6 +456,39 @@ public class AppTests
             Assert.Equal((true, (int)FinishStatus.AutoFinishAfterSystemRestart, DateTime.Today.AddSeconds(-1)), (Row(row).IsStopped, Row(row).FinishStatus, Row(row).StopDate));
         }
         app.Get<WorkingTimeService>().StopTask(0, FinishStatus.FinishByUser, synchronized: true);
+    }
+
+    [Fact]
+    public async Task UpdateProvider_ObsoleteVersionMessageLogsOutOnLinuxToo()
+    {
+        await app.LoginAsync();
+
+        app.Get<UpdateProvider>().LogOutAndCloseWindow();
+
+        Assert.False(app.Get<AppStateEventHelper>().IsUserLogin);
+    }
+
+    [Fact]
+    public async Task MainScreenComponents_TakeAnEarlyBackendEventAndReleaseTheirHandlersWhenDisposed()
+    {
+        await app.LoginAsync();
+        var events = app.Get<AppStateEventHelper>();
+        int Handlers() => new[] { "OnWorkTimeChanged", "OnDayChanged", "OnNotificationCountChanged", "OnWorkTimeCountingChangedOnBackend", "OnIsUserAvatarDownloaded" }
+            .Sum(name => (typeof(AppStateEventHelper).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(events) as Delegate)?.GetInvocationList().Length ?? 0);
+        var before = Handlers();
+        using var scope = app.Services.CreateScope();
+        await using (var renderer = new HtmlRenderer(scope.ServiceProvider, app.Get<ILoggerFactory>()))
+        {
+            var tasks = await renderer.Dispatcher.InvokeAsync(() => renderer.BeginRenderingComponent<TasksComponnet>());
+            // The backend's event during the task list's start-up delay, before the list is loaded.
+            events.NotifyOnWorkTimeCountingChangedOnBackend();
+            await renderer.Dispatcher.InvokeAsync(() => renderer.RenderComponentAsync<WorkingTimePeriodicReportComponent>());
+            await renderer.Dispatcher.InvokeAsync(() => renderer.RenderComponentAsync<Header>());
+            await tasks.QuiescenceTask;
+            Assert.Equal(before + 7, Handlers());
+        }
+
+        Assert.Equal(before, Handlers());
     }
 
     [Fact]

@@ -253,9 +253,11 @@ namespace TimeTracking.Providers
         {
             _logger.LogWarning("Detected legacy WorkTime schema. Rebuilding WorkTime table to match current model.");
 
+            dbContext.Database.OpenConnection(); // one connection for the whole transaction, closed by the caller
             dbContext.Database.ExecuteSqlRaw("BEGIN TRANSACTION;");
             try
             {
+                dbContext.Database.ExecuteSqlRaw("DROP TABLE IF EXISTS WorkTime_new;");
                 dbContext.Database.ExecuteSqlRaw(@"CREATE TABLE IF NOT EXISTS WorkTime_new (
                         Id INTEGER NOT NULL CONSTRAINT PK_WorkTime PRIMARY KEY AUTOINCREMENT,
                         RevId INTEGER NOT NULL,
@@ -377,7 +379,7 @@ namespace TimeTracking.Providers
                     catch (Exception ex)
                     {
                         _logger.LogError(ex, "Error on LocalStoreSQLiteProvider.LoginResult, msg: " + ex.Message);
-                        _loginResult = new Model.LoginResult();
+                        return new Model.LoginResult();
                     }
                 }
                 return _loginResult;

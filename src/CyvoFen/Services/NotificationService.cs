@@ -105,7 +105,7 @@ namespace TimeTracking.Services
                         // If there are unread notifications and the last unread notification date is newer than the last read notification date, show notifications
                         foreach (var noti in newRoot.Items)
                         {
-                            if(!noti.IsRead && noti.NotificationDateWithTime  > lastNotificationDate
+                            if(!noti.IsRead && (!lastNotificationDate.HasValue || noti.NotificationDateWithTime  > lastNotificationDate)
                                 && !notToShow.Any(i => i.Id == noti.Id))
                             {
                                 notToShow.Add(noti);
@@ -151,9 +151,9 @@ namespace TimeTracking.Services
                 {
                     if(String.IsNullOrEmpty(baseUrl))
                         return;
-                    baseUrl += noti.Url;
-                    await Electron.Shell.OpenExternalAsync(baseUrl);
-                    _logger.LogInformation("Opening URL: " + baseUrl);
+                    var url = baseUrl + noti.Url;
+                    await Electron.Shell.OpenExternalAsync(url);
+                    _logger.LogInformation("Opening URL: " + url);
                 }
             };
             Electron.Notification.Show(options);

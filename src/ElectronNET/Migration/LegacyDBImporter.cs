@@ -94,6 +94,7 @@ namespace TimeTracking.Model
                 if (!legacyContext.Database.CanConnect())
                 {
                     _logger.LogError("Can not conect to legacyDB " + _dbPath);
+                    legacyContext.Dispose();
                     return false;
                 }
                 legacyContext.Database.OpenConnection();
@@ -151,6 +152,7 @@ namespace TimeTracking.Model
                 });
                 
                 _dbContext.SaveChanges();
+                _dbContext.Dispose();
 
                 legacyContext.Database.CloseConnection();
                 legacyContext.Dispose();
@@ -160,6 +162,7 @@ namespace TimeTracking.Model
                 _logger.LogError(ex, "Error durring import legacy DB, on data import, " + ex.Message);
                 if(ex.InnerException != null)
                     _logger.LogError(ex.InnerException, "Error durring import legacy DB, on data import, " + ex.InnerException.Message);
+                _dbContext?.Dispose();
                 legacyContext.Database.CloseConnection();
                 legacyContext.Dispose();
 

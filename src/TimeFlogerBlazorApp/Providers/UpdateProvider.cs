@@ -39,6 +39,7 @@ namespace TimeTracking.Providers
             _workingTimeService = workingTimeService;
             _appStateService = appStateService;
             _messageWindowFactory = messageWindowFactory;
+            this.authService = authService;
             Console.WriteLine($" updater guid {guid}");
             if (ElectronNET.API.HybridSupport.IsElectronActive)
             {
@@ -136,7 +137,6 @@ namespace TimeTracking.Providers
                       }
                   };
             }
-            this.authService = authService;
         }
 
         public void LogOutAndCloseWindow()
@@ -253,6 +253,7 @@ namespace TimeTracking.Providers
                 _logger.LogError("error durring the update: " + e.Message, e);
                 IsUpdateDownloaded = false;
                 IsUpdateAvalable = false;
+                _timer.Start(); // the not-available handler that restarts the periodic check does not run
             }
 
             return true;

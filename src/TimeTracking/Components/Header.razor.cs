@@ -33,6 +33,7 @@ namespace TimeTracking.Components
         string avatarPath { get; set; } = "images/emptyAvatar.jpg";
         string menuClassName { get; set; } = "dropdown-menu";
         DateTime date { get; set; }
+        Action onAvatarDownloaded;
 
         protected override void BuildRenderTree(RenderTreeBuilder builder)
         {
@@ -124,7 +125,7 @@ namespace TimeTracking.Components
         protected override async Task OnInitializedAsync()
         {
             date = DateTime.Today;
-            appStateEventHelper.OnIsUserAvatarDownloaded += async () => { await RefreshAvatar().ConfigureAwait(false); };
+            appStateEventHelper.OnIsUserAvatarDownloaded += onAvatarDownloaded = async () => { await RefreshAvatar().ConfigureAwait(false); };
             appStateEventHelper.OnDayChanged += OnDayChangedHandler;
             apiCommunicationState.Changed += RefreshConnectionStatus;
             
@@ -182,6 +183,7 @@ namespace TimeTracking.Components
         {
             apiCommunicationState.Changed -= RefreshConnectionStatus;
             appStateEventHelper.OnDayChanged -= OnDayChangedHandler;
+            appStateEventHelper.OnIsUserAvatarDownloaded -= onAvatarDownloaded;
         }
     }
 }

@@ -28,6 +28,7 @@ public class TasksComponnet : ComponentBase, IDisposable
     private string tooltipClassName { get; set; } = "tooltip-absolute";
     private string refreshButtonClassName { get; set; } = "refresh-btn";
     private string selectedFilter = "all";
+    private Action onNotificationCountChanged, onWorkTimeCountingChangedOnBackend, onDayChanged;
     private HashSet<int> registeredTodayTaskIds = new();
     private Timer? currentTaskTimer;
     private Timer? refreshTaskListTimer;
@@ -189,13 +190,13 @@ public class TasksComponnet : ComponentBase, IDisposable
     }
     protected override async Task OnInitializedAsync()
     {
-        appStateEventHelper.OnNotificationCountChanged += async () =>
+        appStateEventHelper.OnNotificationCountChanged += onNotificationCountChanged = async () =>
         {
             taskListClassName = appStateEventHelper.IsAnyNotification ? "task-list" : "task-list full-height";
             await InvokeAsync(() => StateHasChanged());
         };
 
-        appStateEventHelper.OnWorkTimeCountingChangedOnBackend += async () =>
+        appStateEventHelper.OnWorkTimeCountingChangedOnBackend += onWorkTimeCountingChangedOnBackend = async () =>
         {
             Console.WriteLine("OnWorkTimeCountingChangedOnBackend");
             await ResreshTasksList();
@@ -205,7 +206,7 @@ public class TasksComponnet : ComponentBase, IDisposable
 
         };
 
-        appStateEventHelper.OnDayChanged += async () =>
+        appStateEventHelper.OnDayChanged += onDayChanged = async () =>
         {
             await ReloadTodayTaskIdsAsync();
             await InvokeAsync(StateHasChanged);
@@ -250,11 +251,9 @@ public class TasksComponnet : ComponentBase, IDisposable
         // Zwalniamy timer, jeżeli komponent zostaje usunięty
         currentTaskTimer?.Dispose();
         refreshTaskListTimer?.Dispose();
-        appStateEventHelper.OnNotificationCountChanged -= () =>
-        {
-            taskListClassName = appStateEventHelper.IsAnyNotification ? "task-list" : "task-list full-height";
-            StateHasChanged();
-        };
+        appStateEventHelper.OnNotificationCountChanged -= onNotificationCountChanged;
+        appStateEventHelper.OnWorkTimeCountingChangedOnBackend -= onWorkTimeCountingChangedOnBackend;
+        appStateEventHelper.OnDayChanged -= onDayChanged;
     }
 
     private async Task FilterTasks()
@@ -272,7 +271,7 @@ public class TasksComponnet : ComponentBase, IDisposable
 
         var newTaskList = await taskService.GetTasksAsync();
 
-        var runningTask = taskList.FirstOrDefault(t => t.IsRunning);
+        var runningTask = taskList?.FirstOrDefault(t => t.IsRunning);
 
         if (runningTask != null || newTaskList?.Any(t => t.IsRunning) == true)
         {

@@ -1,11 +1,12 @@
 using Microsoft.AspNetCore.Components;
+using Microsoft.Extensions.Logging;
 using TimeTracking.Helpers;
 using TimeTracking.Model;
 using TimeTracking.Services;
 
 namespace TimeTracking.Components
 {
-    public class WorkingTimePeriodicReportComponent : ComponentBase
+    public class WorkingTimePeriodicReportComponent : ComponentBase, IDisposable
     {
         [Inject]
         private LocalizationService localizationService { get; set; } = null!;
@@ -18,6 +19,11 @@ namespace TimeTracking.Components
 
         [Inject]
         private WorkingTimePeriodicReportService workingTimePeriodicReportService { get; set; } = null!;
+
+        [Inject]
+        private ILogger<WorkingTimePeriodicReportComponent> Logger { get; set; } = null!;
+
+        private Action onWorkTimeChanged, onDayChanged;
 
         private List<WorkingTimePeriodicReport>? workingTimePeriodicReports;
 
@@ -35,25 +41,36 @@ namespace TimeTracking.Components
         {
             await RefreshStatsAsync(force: true);
 
-            appStateEventHelper.OnWorkTimeChanged += async () =>
+            appStateEventHelper.OnWorkTimeChanged += onWorkTimeChanged = async () =>
             {
                 await RefreshStatsAsync(force: true);
                 suppressLiveTimerAfterResume = false;
                 await InvokeAsync(() => StateHasChanged());
             };
                 
-            appStateEventHelper.OnDayChanged += async () =>
+            appStateEventHelper.OnDayChanged += onDayChanged = async () =>
             {
                 await RefreshStatsAsync(force: true);
                 IsTimeCouting = false;
                 await InvokeAsync(() => StateHasChanged());
             };
 
-            timer.Elapsed += new System.Timers.ElapsedEventHandler(UpdateTime);
+            timer.Elapsed += async (sender, e) =>
+            {
+                try { await InvokeAsync(() => UpdateTime(sender, e)); }
+                catch (Exception ex) { Logger.LogError(ex, "Error while updating the working time statistics"); }
+            };
             timer.Start();
         }
 
-        private async void UpdateTime(object? sender, System.Timers.ElapsedEventArgs e)
+        public void Dispose()
+        {
+            timer.Stop();
+            appStateEventHelper.OnWorkTimeChanged -= onWorkTimeChanged;
+            appStateEventHelper.OnDayChanged -= onDayChanged;
+        }
+
+        private async Task UpdateTime(object? sender, System.Timers.ElapsedEventArgs e)
         {
             var nowUtc = DateTime.UtcNow;
             var elapsedSinceLastTick = nowUtc - lastTickUtc;

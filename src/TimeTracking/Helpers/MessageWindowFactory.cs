@@ -50,6 +50,7 @@ namespace TimeTracking.Helpers
 
             op.Movable = false;
             op.Center = true;
+            if (fromShortcutPreview) ApplyShortcutPreviewWindowOptions(op);
             var window = await Electron.WindowManager.CreateWindowAsync(op, "http://localhost:" + BridgeSettings.WebPort + "/" + messagePageFileName);
 
             window.Focus();
@@ -64,6 +65,7 @@ namespace TimeTracking.Helpers
             op.Height = 700;
             op.MinWidth = 820;
             op.MinHeight = 700;
+            if (fromShortcutPreview) ApplyShortcutPreviewWindowOptions(op);
             var window = await Electron.WindowManager.CreateWindowAsync(op, "http://localhost:" + BridgeSettings.WebPort + "/" + messagePageFileName);
 
             window.Focus();

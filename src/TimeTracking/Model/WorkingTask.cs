@@ -155,7 +155,7 @@ namespace TimeTracking.Model
         }
         public void StopTimeCounting() {
             TotalTimeAmount += CurrentTimeAmount;
-            IsRunning = false;
+            isRunning = false;
             startDate = null;            
         }
     }

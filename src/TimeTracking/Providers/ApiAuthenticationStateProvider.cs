@@ -154,7 +154,7 @@ namespace TimeTracking.Providers
 
             try
             {
-                HttpResponseMessage response = await httpClient.PostAsync("oauth/v2/token", encodedContent).ConfigureAwait(false);
+                using HttpResponseMessage response = await httpClient.PostAsync("oauth/v2/token", encodedContent).ConfigureAwait(false);
 
                 if (response.StatusCode == HttpStatusCode.OK || response.StatusCode == HttpStatusCode.BadRequest)
                 {

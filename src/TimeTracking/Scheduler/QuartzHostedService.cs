@@ -51,7 +51,7 @@ namespace TimeTracking.Scheduler
         }
         public async Task StopAsync(CancellationToken cancellationToken)
         {
-            await Scheduler?.Shutdown(cancellationToken);
+            if (Scheduler != null) await Scheduler.Shutdown(cancellationToken);
         }
         private static IJobDetail CreateJob(JobSchedule schedule)
         {

@@ -187,7 +187,7 @@ namespace TimeTracking.Services
             foreach (var apiTask in apiTasks)
             {
                 var local = localTasks.FirstOrDefault(t =>
-                    t.ServerRevisionId == apiTask.RevisionId);
+                    t.ServerRevisionId == apiTask.RevisionId && db.Entry(t).State != EntityState.Deleted);
                 var apiWorkingTimeSeconds = (int)apiTask.TotalTimeAmount.TotalSeconds;
 
                 if (local == null)
@@ -268,6 +268,9 @@ namespace TimeTracking.Services
             var knownRevisionIds = localTasks.Select(t => t.ServerRevisionId).ToHashSet();
 
             var runningByTaskIdLookup = localRevisions
+                .Where(w => string.IsNullOrWhiteSpace(currentUserLogin)
+                            || string.IsNullOrWhiteSpace(w.UserLogin)
+                            || string.Equals(w.UserLogin, currentUserLogin, StringComparison.OrdinalIgnoreCase))
                 .Where(w => w.TaskId > 0 && knownRevisionIds.Contains(w.RevId) == false)
                 .GroupBy(w => w.TaskId)
                 .ToDictionary(g => g.Key, g => (DateTime?)g.Max(x => x.StartDate));

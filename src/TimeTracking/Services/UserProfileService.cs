@@ -15,6 +15,7 @@ namespace TimeTracking.Services
         private readonly AppStateEventHelper _appStateService;
         private readonly ILogger<UserProfileService> _logger;
         private readonly SemaphoreSlim _profileRefreshLock = new SemaphoreSlim(1, 1);
+        private int _logOutCount;
 
         public UserProfileService(LocalStoreSQLiteProvider localStoreProvider, RennetiaApiWrapper rennetiaApiWrapper, AppStateEventHelper appStateService, ILogger<UserProfileService> logger)
         {
@@ -23,6 +24,7 @@ namespace TimeTracking.Services
             this._appStateService = appStateService;
             this._appStateService.OnUserLogOut += () =>
             {
+                Interlocked.Increment(ref _logOutCount);
                 this._userProfile = null;
                 CleanUserAvatar();
             };
@@ -251,8 +253,9 @@ namespace TimeTracking.Services
                     return this._userProfile;
                 }
 
+                var logOutCount = _logOutCount;
                 var downloadedProfile = await _rennetiaApiWrapper.GetUserProfileAsync().ConfigureAwait(false);
-                if (downloadedProfile is not null)
+                if (downloadedProfile is not null && logOutCount == _logOutCount)
                 {
                     var previousAvatarUri = this._userProfile?.AvatarUri;
                     this._userProfile = downloadedProfile;
@@ -275,10 +278,11 @@ namespace TimeTracking.Services
 
             try
             {
+                var logOutCount = _logOutCount;
                 var downloadedProfile = await _rennetiaApiWrapper.GetUserProfileAsync().ConfigureAwait(false);
-                if (downloadedProfile is null)
+                if (downloadedProfile is null || logOutCount != _logOutCount)
                 {
-                    _logger.LogWarning("User profile refresh returned null. Keeping previous profile in memory/local store.");
+                    _logger.LogWarning("User profile refresh returned null or the user logged out meanwhile. Keeping previous profile in memory/local store.");
                     return this._userProfile;
                 }
 

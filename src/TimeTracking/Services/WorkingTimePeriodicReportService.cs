@@ -87,7 +87,7 @@ public class WorkingTimePeriodicReportService
 
                 for (int i = 1; i < 4; i++)
                 {
-                    reports[i].TimeAmount = GetBaseReportTime(timeAmounts[i], start);
+                    reports[i].TimeAmount = GetBaseReportTime(timeAmounts[i], i == 2 ? null : start);
                     reports[i].SetStartDate(i == 2 ? null : start);
                 }
 

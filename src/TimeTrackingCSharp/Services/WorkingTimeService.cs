@@ -24,6 +24,7 @@ public class WorkingTimeService : IDisposable
     private object pblock = new object();
     private DateTime _lastApiReverseSync = DateTime.MinValue;
     private DateTime _lastImmediateReverseSyncRequest = DateTime.MinValue;
+    private bool _disposed;
 
     public WorkingTimeService(
         RennetiaApiWrapper rennetiaApiWrapper,
@@ -253,6 +254,7 @@ public class WorkingTimeService : IDisposable
 
     public void Dispose()
     {
+        _disposed = true;
         backgroundSaveWorkTimeToApi.Stop();
         backgroundSaveWorkTimeToApi.Dispose();
     }
@@ -410,7 +412,8 @@ public class WorkingTimeService : IDisposable
 
                 if (segmentStop <= segmentStart)
                 {
-                    break;
+                    cursor = nextMidnight;
+                    continue;
                 }
 
                 var timeAmount = (int)Math.Max(1, (segmentStop - segmentStart).TotalSeconds);
@@ -952,7 +955,7 @@ public class WorkingTimeService : IDisposable
         }
         finally
         {
-            backgroundSaveWorkTimeToApi.Enabled = true;
+            if (!_disposed) backgroundSaveWorkTimeToApi.Enabled = true;
         }
     }
 

@@ -349,7 +349,9 @@ namespace TimeTracking.API
                     || response.StatusCode == HttpStatusCode.UnprocessableEntity
                     || response.StatusCode == HttpStatusCode.InternalServerError))
                 {
-                    var saveObj = JsonSerializer.Deserialize<SaveStatusDTO>(ret, options);
+                    SaveStatusDTO saveObj = null;
+                    try { saveObj = JsonSerializer.Deserialize<SaveStatusDTO>(ret, options); }
+                    catch (JsonException) when (!response.IsSuccessStatusCode) { } // an error page instead of JSON
                     if (saveObj != null && saveObj.id > 0)
                     {
                         workTime.ServerId = saveObj.id;

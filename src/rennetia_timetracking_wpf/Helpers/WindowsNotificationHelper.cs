@@ -103,7 +103,7 @@ public class WindowsNotificationHelper : INotificationHelper
                 .AddArgument("action", "viewNotification")
                 .AddArgument("notificationId", noti.Id)
                 .AddArgument("url", noti.Url)
-                .AddArgument("taskId", noti.AdditionalParams?.TaskId!.Value ?? 0)
+                .AddArgument("taskId", noti.AdditionalParams?.TaskId ?? 0)
                 .Show();
         }
         catch (Exception e)

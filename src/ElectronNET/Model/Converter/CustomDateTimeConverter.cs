@@ -20,7 +20,7 @@ namespace TimeTracking.Model
 
         public override void Write(Utf8JsonWriter writer, DateTime? value, JsonSerializerOptions options)
         {
-            writer.WriteStringValue(value.Value.ToString(_format));
+            writer.WriteStringValue(value.Value.ToString(_format, CultureInfo.InvariantCulture));
         }
     }
 }

@@ -170,7 +170,7 @@ namespace TimeTracking.Components
             try
             {
                 // Zakładamy, że notificationService.GetNotificationsAsync() zwraca List<Notification>
-                var notifications = await notificationService.GetNotificationsAsync().ConfigureAwait(false);
+                var notifications = await notificationService.GetNotificationsAsync();
                 fullNotificationList = notifications ?? new List<Notification>();
 
                 Console.WriteLine($"[NotificationsComponent] Loaded {fullNotificationList?.Count ?? 0} notifications");

@@ -167,14 +167,15 @@ public class LongWorkingSessionGuardService : IDisposable
 
                     Startup.Window.Restore();
 
-                    _guardWindow = await _messageWindowFactory.CreateWindowAsync("LongWorkingSessionGuard", true);
+                    _guardWindow = await _messageWindowFactory.CreateWindowAsync("LongWorkingSessionGuard");
+                    _guardWindow.OnClosed += () => _guardWindow = null;
                     return;
                 }
             }
         }
         catch (Exception ex)
         {
-            _logger.LogError("Error on show LongWorkingSessionGuard " + $"{ex.Message}", ex);
+            _logger.LogError(ex, "Error on show LongWorkingSessionGuard " + $"{ex.Message}");
         }
         finally
         {
