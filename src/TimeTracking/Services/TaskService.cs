@@ -257,20 +257,19 @@ namespace TimeTracking.Services
                 .ToListAsync().ConfigureAwait(false);
 
             // userRunningLookup: kun ikke-stoppet og tilhører aktiv bruger.
-            var userRunningLookup = localRevisions
+            var userRevisions = localRevisions
                 .Where(w => string.IsNullOrWhiteSpace(currentUserLogin)
                             || string.IsNullOrWhiteSpace(w.UserLogin)
                             || string.Equals(w.UserLogin, currentUserLogin, StringComparison.OrdinalIgnoreCase))
+                .ToList();
+            var userRunningLookup = userRevisions
                 .Where(w => w.RevId > 0)
                 .GroupBy(w => w.RevId)
                 .ToDictionary(g => g.Key, g => (DateTime?)g.Max(x => x.StartDate));
 
             var knownRevisionIds = localTasks.Select(t => t.ServerRevisionId).ToHashSet();
 
-            var runningByTaskIdLookup = localRevisions
-                .Where(w => string.IsNullOrWhiteSpace(currentUserLogin)
-                            || string.IsNullOrWhiteSpace(w.UserLogin)
-                            || string.Equals(w.UserLogin, currentUserLogin, StringComparison.OrdinalIgnoreCase))
+            var runningByTaskIdLookup = userRevisions
                 .Where(w => w.TaskId > 0 && knownRevisionIds.Contains(w.RevId) == false)
                 .GroupBy(w => w.TaskId)
                 .ToDictionary(g => g.Key, g => (DateTime?)g.Max(x => x.StartDate));

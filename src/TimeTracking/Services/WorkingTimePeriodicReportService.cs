@@ -87,8 +87,9 @@ public class WorkingTimePeriodicReportService
 
                 for (int i = 1; i < 4; i++)
                 {
-                    reports[i].TimeAmount = GetBaseReportTime(timeAmounts[i], i == 2 ? null : start);
-                    reports[i].SetStartDate(i == 2 ? null : start);
+                    DateTime? periodStart = i == 2 ? null : start; // "1 week ago" is not running
+                    reports[i].TimeAmount = GetBaseReportTime(timeAmounts[i], periodStart);
+                    reports[i].SetStartDate(periodStart);
                 }
 
                 reports[4].TimeAmount = GetBaseReportTime(timeAmounts[3], start);
