@@ -265,7 +265,7 @@ namespace TimeTracking.API
             if (string.IsNullOrEmpty(_localStorageProveder.AccessToken))
                 return false;
 
-            if (workTime.FinishStatus == 69)
+            if (workTime.FinishStatus == (int)FinishStatus.FinishedOrBlockedOnServerBackend)
             {
                 workTime.IsStopped = true;
                 workTime.IsStoppedAndSync = true;
@@ -360,7 +360,7 @@ namespace TimeTracking.API
                     {
                         workTime.HasErrorDuringSync = true;
                         workTime.ErrorMsgOnSync = ret;
-                        workTime.FinishStatus = 69;
+                        workTime.FinishStatus = (int)FinishStatus.FinishedOrBlockedOnServerBackend;
                         if (ret.Contains("finish"))
                             workTime.IsStopped = true;
                     }
@@ -458,7 +458,7 @@ namespace TimeTracking.API
             RevisionNumber = obj.revNumber,
             TaskName = obj.drawName,
             TaskNumber = obj.drawNumber,
-            TotalTimeAmount = new TimeSpan((long)obj.workingTime * 10000000),
+            TotalTimeAmount = new TimeSpan(obj.workingTime * TimeSpan.TicksPerSecond),
             IsRunning = obj.finished==0?true:false,
             startDate = obj.finished==0?obj.startDateTime:null,
             ParentDrawName= obj.parentDrawName,

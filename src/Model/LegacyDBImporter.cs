@@ -3,6 +3,7 @@ using Microsoft.Extensions.Logging;
 using TimeTracking.Model;
 using TimeTracking.Model.Legacy;
 using TimeTracking.Providers;
+using TimeTracking.Services;
 
 namespace TimeTracking.Model
 {
@@ -106,7 +107,7 @@ namespace TimeTracking.Model
                     _dbContext.WorkTime.Add(new WorkTime(userLogin : "")
                     {
                         CountedSeconds = w.CountedSeconds,
-                        FinishStatus = 0,
+                        FinishStatus = (int)FinishStatus.NotFinished,
                         StartDate = w.StartDate,
                         StopDate = w.StopDate,
                         RevId = w.RevId,

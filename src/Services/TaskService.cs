@@ -114,7 +114,7 @@ namespace TimeTracking.Services
             var ids = await db.WorkTime.AsNoTracking()
                 .Where(w => w.UserLogin == user
                             && w.HasErrorDuringSync == false
-                            && w.FinishStatus != 69
+                            && w.FinishStatus != (int)FinishStatus.FinishedOrBlockedOnServerBackend
                             && w.StartDate < tomorrow
                             && ((w.IsStopped == false && w.StartDate <= tomorrow)
                                 || (w.IsStopped == true && w.StopDate >= today)))

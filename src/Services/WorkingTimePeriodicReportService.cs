@@ -157,7 +157,7 @@ public class WorkingTimePeriodicReportService
             .Where(w =>
                 w.UserLogin == user &&
                 !w.HasErrorDuringSync &&
-                w.FinishStatus != 69 &&
+                w.FinishStatus != (int)FinishStatus.FinishedOrBlockedOnServerBackend &&
                 w.IsStopped &&
                 w.StartDate < to &&
                 w.StopDate >= today &&

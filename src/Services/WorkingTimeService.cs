@@ -77,7 +77,7 @@ public class WorkingTimeService : IDisposable
         {
             using (var db = new Context())
             {
-                var oldWorkTimes = db.WorkTime.Where(w => w.FinishStatus == 2 && w.IsStoppedAndSync == false);
+                var oldWorkTimes = db.WorkTime.Where(w => w.FinishStatus == (int)FinishStatus.AutoFinishAfterAppRestart && w.IsStoppedAndSync == false);
                 foreach (var workTime in oldWorkTimes)
                 {
                     _logger.LogDebug($"Sand worktime: id:{workTime.Id}, rev:{workTime.RevId}, time:{workTime.TimeAmount} on CheckNotSavedWorkingTimeOnStart");
@@ -130,7 +130,7 @@ public class WorkingTimeService : IDisposable
                         }
                         w.TimeAmount = (int)(w.StopDate - w.StartDate).TotalSeconds;
                         w.IsStopped = true;
-                        w.FinishStatus = 2;
+                        w.FinishStatus = (int)FinishStatus.AutoFinishAfterAppRestart;
                         changed = true;
                         _logger.LogDebug($"Update worktime: id:{w.Id}, rev:{w.RevId}, time:{w.TimeAmount}, delegation:{w.IsDelegation} on CheckNotSavedWorkingTimeOnStart");
                         if (CheckIfTimeIfForCurrentUser(w))
@@ -200,7 +200,7 @@ public class WorkingTimeService : IDisposable
                             duplicate.StopDate = GetRoundDateTimetofullSeconds().GetValueOrDefault();
                             duplicate.TimeAmount = (int)Math.Max(1, (duplicate.StopDate - duplicate.StartDate).TotalSeconds);
                             duplicate.IsStopped = true;
-                            duplicate.FinishStatus = 4;
+                            duplicate.FinishStatus = (int)FinishStatus.AutoFinishDueToAppUpdate;
                             duplicate.IsStoppedAndSync = false;
 
                             _logger.LogWarning($"Detected duplicate active local rows for RevId={wt.RevisionId}. Keeping Id={keeper.Id}, ServerId={keeper.ServerId}, closing duplicate Id={duplicate.Id}, ServerId={duplicate.ServerId}.");
@@ -768,7 +768,7 @@ public class WorkingTimeService : IDisposable
                         workTime.TimeAmount = (int)(workTime.StopDate - workTime.StartDate).TotalSeconds;
                         workTime.IsStopped = true;
                         workTime.IsStoppedAndSync = false;
-                        workTime.FinishStatus = 4;
+                        workTime.FinishStatus = (int)FinishStatus.AutoFinishDueToAppUpdate;
                         _logger.LogInformation($"Update worktime: id:{workTime.Id}, rev:{workTime.RevId}, time:{workTime.TimeAmount}, isStopped:{workTime.IsStopped}, CountedSeconds:{workTime.CountedSeconds}, delegation:{workTime.IsDelegation} on StartAndStopTask");
                         if (CheckIfTimeIfForCurrentUser(workTime))
                         {
@@ -876,7 +876,7 @@ public class WorkingTimeService : IDisposable
                             wt.StopDate = maxStartDate;
                             wt.TimeAmount = (int)(wt.StopDate - wt.StartDate).TotalSeconds;
                             wt.IsStopped = true;
-                            wt.FinishStatus = 4;
+                            wt.FinishStatus = (int)FinishStatus.AutoFinishDueToAppUpdate;
                             _logger.LogDebug($"Update worktime localy, set to close: id:{wt.Id}, rev:{wt.RevId}, start: {wt.StartDate}, stop: {wt.StopDate} , TimeAmount: {wt.TimeAmount}, delegation:{wt.IsDelegation} on updateLocalWorkTime");
                         }
                         db.SaveChanges();
@@ -996,11 +996,11 @@ public class WorkingTimeService : IDisposable
                     var usedLocalIds = new HashSet<int>();
                     var remoteRunningServerIds = new HashSet<int>(
                         apiItems
-                            .Where(a => a.id > 0 && a.status == 0)
+                            .Where(a => a.id > 0 && a.status == (int)FinishStatus.NotFinished)
                             .Select(a => a.id));
                     var remoteRunningRevisionIds = new HashSet<int>(
                         apiItems
-                            .Where(a => a.status == 0)
+                            .Where(a => a.status == (int)FinishStatus.NotFinished)
                             .Select(a => a.GetRevisionId())
                             .Where(r => r > 0));
 
@@ -1029,14 +1029,14 @@ public class WorkingTimeService : IDisposable
                             local = FindLocalCandidateForRemote(api, apiStartDate, apiStopDate, localItems, usedLocalIds);
                         }
 
-                        if (local == null && api.status == 0)
+                        if (local == null && api.status == (int)FinishStatus.NotFinished)
                         {
                             local = FindLocalRunningCandidateByRevision(apiRevisionId, localItems, usedLocalIds);
                         }
 
                         if (local == null)
                         {
-                            if (api.status == 0 && !apiStartDate.HasValue)
+                            if (api.status == (int)FinishStatus.NotFinished && !apiStartDate.HasValue)
                             {
                                 _logger.LogWarning($"Skipping reverse-sync create for active row without parsable startDateTime. ApiId={api.id}, RevId={apiRevisionId}, TaskId={api.taskId}.");
                                 continue;
@@ -1118,7 +1118,7 @@ public class WorkingTimeService : IDisposable
                 duplicate.StopDate = now;
                 duplicate.TimeAmount = (int)Math.Max(1, (duplicate.StopDate - duplicate.StartDate).TotalSeconds);
                 duplicate.IsStopped = true;
-                duplicate.FinishStatus = 4;
+                duplicate.FinishStatus = (int)FinishStatus.AutoFinishDueToAppUpdate;
                 duplicate.IsStoppedAndSync = false;
                 duplicate.LastSyncDateTime = DateTime.UtcNow;
                 changed = true;
@@ -1161,7 +1161,7 @@ public class WorkingTimeService : IDisposable
         WorkTime best = null;
         int bestScore = -1;
 
-        bool remoteIsActive = remote.status == 0;
+        bool remoteIsActive = remote.status == (int)FinishStatus.NotFinished;
         int remoteRevisionId = remote.GetRevisionId();
 
         foreach (var local in localItems)
