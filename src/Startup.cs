@@ -267,8 +267,8 @@ namespace TimeTracking
             }
 
             // We initialize the service to make the initial calculation of elapsed time since the last checkin
-            WorkingTimeService wk = app.ApplicationServices.GetService<WorkingTimeService>();
-            wk.LastConf();
+            WorkingTimeService workingTimeService = app.ApplicationServices.GetService<WorkingTimeService>();
+            workingTimeService.LastConf();
 
             // Initialize user profile sync service after HTTP context is ready
             UserProfileSyncService? syncService = app.ApplicationServices.GetService<UserProfileSyncService>();

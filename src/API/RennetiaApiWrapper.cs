@@ -20,7 +20,7 @@ namespace TimeTracking.API
     {
         private readonly IHttpClientFactory _httpClientFactory;
         private readonly IAuthService _authService;
-        private readonly LocalStoreSQLiteProvider _localStorageProveder;
+        private readonly LocalStoreSQLiteProvider _localStorageProvider;
         private readonly ILogger<RennetiaApiWrapper> _logger;
         private readonly AppStateEventHelper _appStateEventHelper;
         private const string drawRoute = "api/draws";
@@ -36,13 +36,13 @@ namespace TimeTracking.API
 
 
         public RennetiaApiWrapper(IHttpClientFactory httpClientFactory, IAuthService authService,
-            LocalStoreSQLiteProvider localStorageProveder, ILogger<RennetiaApiWrapper> logger,
+            LocalStoreSQLiteProvider localStorageProvider, ILogger<RennetiaApiWrapper> logger,
             AppStateEventHelper appStateEventHelper)
         {
             _logger = logger;
             _httpClientFactory = httpClientFactory;
             _authService = authService;
-            _localStorageProveder = localStorageProveder;
+            _localStorageProvider = localStorageProvider;
             _appStateEventHelper = appStateEventHelper;
         }
         public async Task<UserProfile> GetUserProfileAsync()
@@ -75,7 +75,7 @@ namespace TimeTracking.API
         {
             List<WorkingTaskDTO> workingTasks = new List<WorkingTaskDTO>();
 
-            if (string.IsNullOrEmpty(_localStorageProveder.AccessToken))
+            if (string.IsNullOrEmpty(_localStorageProvider.AccessToken))
                 return await Task.FromResult(new List<WorkingTask>());
 
             var stringResult = string.Empty;
@@ -109,9 +109,9 @@ namespace TimeTracking.API
                     .ToList();
         }
 
-        public async Task<NotificationRoot> GeNotificationsAsync()
+        public async Task<NotificationRoot> GetNotificationsAsync()
         {
-            if (string.IsNullOrEmpty(_localStorageProveder.AccessToken))
+            if (string.IsNullOrEmpty(_localStorageProvider.AccessToken))
                 return null;
             var stringResult = string.Empty;
             try
@@ -129,16 +129,16 @@ namespace TimeTracking.API
             }
             catch (Exception e)
             {
-                _logger.LogError(e, "Error on GeNotificationsAsync, RawStringResult: " + stringResult);
+                _logger.LogError(e, "Error on GetNotificationsAsync, RawStringResult: " + stringResult);
                 throw;
             }
             return null;
         }
 
-        public async Task<NotificationRoot> GeNewNotificationsCountAsync()
+        public async Task<NotificationRoot> GetNewNotificationsCountAsync()
         {
             NotificationRoot root = new NotificationRoot();
-            if (string.IsNullOrEmpty(_localStorageProveder.AccessToken))
+            if (string.IsNullOrEmpty(_localStorageProvider.AccessToken))
                 return null;
             var stringResult = string.Empty;
             try
@@ -150,12 +150,12 @@ namespace TimeTracking.API
                 {
                      root =
                     JsonSerializer.Deserialize<NotificationRoot>(stringResult, options);
-                    _logger.LogDebug("GeNewNotificationsCountAsync result:" + stringResult);
+                    _logger.LogDebug("GetNewNotificationsCountAsync result:" + stringResult);
                 }
             }
             catch (Exception e)
             {
-                _logger.LogError(e, "Error on GeNewNotificationsCountAsync, RawStringResult: " + stringResult);
+                _logger.LogError(e, "Error on GetNewNotificationsCountAsync, RawStringResult: " + stringResult);
                 throw;
             }
             return root;
@@ -203,7 +203,7 @@ namespace TimeTracking.API
         
         public async Task<List<int>> GetWorkTimeReportAsync()
         {
-            if (string.IsNullOrEmpty(_localStorageProveder.AccessToken))
+            if (string.IsNullOrEmpty(_localStorageProvider.AccessToken))
                 return null;
             
             var stringResult = string.Empty;
@@ -238,7 +238,7 @@ namespace TimeTracking.API
         }
         public async Task<List<WorkingTimeDTO>> GetWorkingTimesAsync(DateTime? dateFrom = null)
         {
-            if (string.IsNullOrEmpty(_localStorageProveder.AccessToken))
+            if (string.IsNullOrEmpty(_localStorageProvider.AccessToken))
                 return new List<WorkingTimeDTO>();
 
             var stringResult = string.Empty;
@@ -262,7 +262,7 @@ namespace TimeTracking.API
         }
         public async Task<bool> SaveWorkingTimeAsync(WorkTime workTime)
         {
-            if (string.IsNullOrEmpty(_localStorageProveder.AccessToken))
+            if (string.IsNullOrEmpty(_localStorageProvider.AccessToken))
                 return false;
 
             if (workTime.FinishStatus == (int)FinishStatus.FinishedOrBlockedOnServerBackend)
@@ -296,7 +296,7 @@ namespace TimeTracking.API
                     if (responseMessage.StatusCode == HttpStatusCode.Forbidden)
                     {
                         await _authService.RefreshToken().ConfigureAwait(false);
-                        accessToken = _localStorageProveder.AccessToken;
+                        accessToken = _localStorageProvider.AccessToken;
                         using (var retryContent = new StringContent(
                             payloadJson, Encoding.Default, "application/json"))
                         {
@@ -313,7 +313,7 @@ namespace TimeTracking.API
 
             try
             {
-                accessToken = _localStorageProveder.AccessToken;
+                accessToken = _localStorageProvider.AccessToken;
 
                 var response = await SendSaveRequestAsync(dto).ConfigureAwait(false);
 
@@ -391,14 +391,14 @@ namespace TimeTracking.API
             var accessToken = string.Empty;
             try
             {
-                accessToken = _localStorageProveder.AccessToken;
+                accessToken = _localStorageProvider.AccessToken;
 
                 var response = await httpClient.PostAsync(route + "?access_token=" + accessToken, null)
                     .ConfigureAwait(false);
                 if (response.StatusCode == System.Net.HttpStatusCode.Forbidden)
                 {
                     await _authService.RefreshToken().ConfigureAwait(false);
-                    accessToken = _localStorageProveder.AccessToken;
+                    accessToken = _localStorageProvider.AccessToken;
                     response = await httpClient.PostAsync(route + "?access_token=" + accessToken, null)
                         .ConfigureAwait(false);
                 }
@@ -426,13 +426,13 @@ namespace TimeTracking.API
             var accessToken = string.Empty;
             try
             {
-                accessToken = _localStorageProveder.AccessToken;
+                accessToken = _localStorageProvider.AccessToken;
                 _logger.LogInformation(httpClient.DefaultRequestHeaders.ToString() ?? "");
                 var response = await httpClient.GetAsync(route + "?access_token=" + accessToken + additionalQuery).ConfigureAwait(false);
                 if (response.StatusCode == HttpStatusCode.Forbidden)
                 {
                     await _authService.RefreshToken().ConfigureAwait(false);
-                    accessToken = _localStorageProveder.AccessToken;
+                    accessToken = _localStorageProvider.AccessToken;
                     response = await httpClient.GetAsync(route + "?access_token=" + accessToken + additionalQuery)
                         .ConfigureAwait(false);
                 }

@@ -28,7 +28,7 @@ namespace TimeTracking.Components
         private List<WorkingTimePeriodicReport>? workingTimePeriodicReports;
 
         private System.Timers.Timer timer = new System.Timers.Timer(1000) { AutoReset = true };
-        private bool IsTimeCouting = false;
+        private bool IsTimeCounting = false;
         private DateTime currentDate = DateTime.Today;
         private DateTime lastTickUtc = DateTime.UtcNow;
         private DateTime lastStatsRefreshUtc = DateTime.MinValue;
@@ -51,7 +51,7 @@ namespace TimeTracking.Components
             appStateEventHelper.OnDayChanged += onDayChanged = async () =>
             {
                 await RefreshStatsAsync(force: true);
-                IsTimeCouting = false;
+                IsTimeCounting = false;
                 await InvokeAsync(() => StateHasChanged());
             };
 
@@ -80,7 +80,7 @@ namespace TimeTracking.Components
             {
                 suppressLiveTimerAfterResume = true;
                 await RefreshStatsAsync(force: true);
-                IsTimeCouting = false;
+                IsTimeCounting = false;
             }
             else if (nowUtc - lastStatsRefreshUtc >= statsRefreshInterval)
             {
@@ -91,14 +91,14 @@ namespace TimeTracking.Components
             {
                 currentDate = DateTime.Today;
                 await RefreshStatsAsync(force: true);
-                IsTimeCouting = false;
+                IsTimeCounting = false;
             }
 
             if (workingTimePeriodicReports == null) return;
 
             if (appStateEventHelper.IsWorkTimeCounting && !suppressLiveTimerAfterResume)
             {
-                if (!IsTimeCouting)
+                if (!IsTimeCounting)
                 {
                     DateTime? startDate = _taskService.GetCurrentRunningTaskStartTime();
                     DateTime? todayStartDate = startDate?.Date < DateTime.Today ? DateTime.Today : startDate;
@@ -108,17 +108,17 @@ namespace TimeTracking.Components
                     workingTimePeriodicReports[3].SetStartDate(startDate);
                     workingTimePeriodicReports[4].SetStartDate(startDate);
 
-                    IsTimeCouting = true;
+                    IsTimeCounting = true;
                 }
             }
-            else if (IsTimeCouting)
+            else if (IsTimeCounting)
             {
                 workingTimePeriodicReports[0].SetStartDate(null);
                 workingTimePeriodicReports[1].SetStartDate(null);
                 workingTimePeriodicReports[3].SetStartDate(null);
                 workingTimePeriodicReports[4].SetStartDate(null);
 
-                IsTimeCouting = false;
+                IsTimeCounting = false;
             }
             await InvokeAsync(() => StateHasChanged());
         }
@@ -146,7 +146,7 @@ namespace TimeTracking.Components
                 {
                     foreach (var report in workingTimePeriodicReports)
                         report.SetStartDate(null);
-                    IsTimeCouting = false;
+                    IsTimeCounting = false;
                 }
 
                 if (suppressLiveTimerAfterResume)

@@ -22,7 +22,7 @@ namespace TimeTracking.Helpers
             _inactivityGapDetector.AddTimestamp(DateTime.Now);
         }
 
-        public bool HasLongBreaker(TimeSpan threshold, out DateTime? previousActivityTime)
+        public bool HasBreakLongerThan(TimeSpan threshold, out DateTime? previousActivityTime)
         {
             return _inactivityGapDetector.HasBreakLongerThan(threshold, out previousActivityTime);
 
@@ -82,7 +82,7 @@ namespace TimeTracking.Helpers
         }
 
         public event Action OnNotificationRefreshNeeded;
-        public void SetRefreshNofitication()
+        public void SetRefreshNotification()
         {
             OnNotificationRefreshNeeded?.Invoke();
         }

@@ -21,9 +21,9 @@ namespace TimeTracking.Model
             _logger = logger;
         }
 
-        internal void ChechDB()
+        internal void CheckDB()
         {
-            _logger.LogInformation("ChechDB");
+            _logger.LogInformation("CheckDB");
             _logger.LogInformation("Default db path " + DB.DBPathProvider.DBFullPath);
             try
             {

@@ -112,7 +112,7 @@ namespace TimeTracking.Model
             set {
                 if (value != isRunning) {
                     isRunning = value;
-                    SetWorkingTimeCouting(value);
+                    SetWorkingTimeCounting(value);
                 };
             } 
         }
@@ -133,7 +133,7 @@ namespace TimeTracking.Model
 
 
 
-        private void SetWorkingTimeCouting(bool isRunning)
+        private void SetWorkingTimeCounting(bool isRunning)
         {
             if (isRunning == false && startDate != null)
             {
@@ -150,7 +150,7 @@ namespace TimeTracking.Model
             this.startDate = _startDate;
             this.isRunning = true;
         }
-        public DateTime? GetStartDateCorTimeCounting() {
+        public DateTime? GetStartDateForTimeCounting() {
             return this.startDate;
         }
         public void StopTimeCounting() {

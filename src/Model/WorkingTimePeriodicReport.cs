@@ -6,7 +6,7 @@ namespace TimeTracking.Model
 {
     public class WorkingTimePeriodicReport
     {        
-        bool isRuning = false;
+        bool isRunning = false;
         
         public string Header { get; set; }
 
@@ -54,13 +54,13 @@ namespace TimeTracking.Model
         {
             get
             {
-                return isRuning;
+                return isRunning;
             }
             set
             {
-                if (value != isRuning)
+                if (value != isRunning)
                 {
-                    isRuning = value;                    
+                    isRunning = value;                    
                 };
             }
         }        

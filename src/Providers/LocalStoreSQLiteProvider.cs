@@ -37,8 +37,8 @@ namespace TimeTracking.Providers
 
         public void CheckForDBImport()
         {
-            var mlegacyImporter = new LegacyDBImporter(_logger);
-            mlegacyImporter.ChechDB();
+            var legacyImporter = new LegacyDBImporter(_logger);
+            legacyImporter.CheckDB();
 
             using (var dbContext = new Context())
             {

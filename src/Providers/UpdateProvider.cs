@@ -20,7 +20,7 @@ namespace TimeTracking.Providers
         private readonly IConfiguration _config;
         public string CurrentAppVersion { get; set; }
         public string NewAppVersion { get; set; }
-        public bool IsUpdateAvalable { get; internal set; } = false;
+        public bool IsUpdateAvailable { get; internal set; } = false;
 
         public bool IsUpdateDownloaded { get; internal set; } = false;
         private bool _isUpdateProcessRunning = false;
@@ -63,7 +63,7 @@ namespace TimeTracking.Providers
             _timer.AutoReset = false;
             if (ElectronNET.API.HybridSupport.IsElectronActive)
             {
-                _ = Task.Run(() => GetCurrestAppVersionToLog());
+                _ = Task.Run(() => GetCurrentAppVersionToLog());
                 ElectronNET.API.Electron.AutoUpdater.AutoInstallOnAppQuit = true;
                 ElectronNET.API.Electron.AutoUpdater.AutoDownload = true;
 
@@ -85,7 +85,7 @@ namespace TimeTracking.Providers
                 {
                     try
                     {
-                        IsUpdateAvalable = false;
+                        IsUpdateAvailable = false;
                         _timer.Start();
                         Console.WriteLine($"Update chacker timer start" + info.Version);
                         logger.LogInformation("Update chacker OnUpdateNotAvailable " + info.Version);
@@ -107,7 +107,7 @@ namespace TimeTracking.Providers
                     {
                         try
                         {
-                            IsUpdateAvalable = true;
+                            IsUpdateAvailable = true;
                             _timer.Enabled = false;
                             NewAppVersion = info.Version;
                             logger.LogInformation("Update available" + info.Version);
@@ -160,11 +160,11 @@ namespace TimeTracking.Providers
             }
             else
             {
-                _logger.LogInformation($"AppHaveToBeUpdated NewAppVersion {NewAppVersion ?? "null"} , percent {percent ?? "00"}, IsUpdateAvalable {IsUpdateAvalable}");
+                _logger.LogInformation($"AppHaveToBeUpdated NewAppVersion {NewAppVersion ?? "null"} , percent {percent ?? "00"}, IsUpdateAvailable {IsUpdateAvailable}");
                 _ = CheckIfUpdateIsAvailable().Result;
                 _logger.LogInformation("AppHaveToBeUpdated 1.2");
-                _logger.LogInformation($"AppHaveToBeUpdated NewAppVersion {NewAppVersion ?? "null"} , percent {percent ?? "00"}, IsUpdateAvalable {IsUpdateAvalable}");
-                if (!IsUpdateAvalable||string.IsNullOrEmpty(percent))
+                _logger.LogInformation($"AppHaveToBeUpdated NewAppVersion {NewAppVersion ?? "null"} , percent {percent ?? "00"}, IsUpdateAvailable {IsUpdateAvailable}");
+                if (!IsUpdateAvailable||string.IsNullOrEmpty(percent))
                 {
                     _logger.LogInformation("AppHaveToBeUpdated 2");
                     if (_guardWindow == null)
@@ -214,7 +214,7 @@ namespace TimeTracking.Providers
             
         }
 
-        private async Task GetCurrestAppVersionToLog()
+        private async Task GetCurrentAppVersionToLog()
         {
             CurrentAppVersion = await ElectronNET.API.Electron.App.GetVersionAsync().ConfigureAwait(false);
             var info = $" updater guid {guid}, current version {CurrentAppVersion}";
@@ -235,7 +235,7 @@ namespace TimeTracking.Providers
                 _logger.LogInformation($" RUN CheckIfUpdateIsAvailable , is by user? {byUser}");
                 if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
                 {
-                    IsUpdateAvalable = false;
+                    IsUpdateAvailable = false;
                     await OpenUpdateMessageWindow().ConfigureAwait(false);
 
                     return false;
@@ -252,7 +252,7 @@ namespace TimeTracking.Providers
             {
                 _logger.LogError("error durring the update: " + e.Message, e);
                 IsUpdateDownloaded = false;
-                IsUpdateAvalable = false;
+                IsUpdateAvailable = false;
                 _timer.Start(); // the not-available handler that restarts the periodic check does not run
             }
 
@@ -289,7 +289,7 @@ namespace TimeTracking.Providers
             if (string.IsNullOrWhiteSpace(CurrentAppVersion)) CurrentAppVersion = "2.1.3";
             if (string.IsNullOrWhiteSpace(NewAppVersion)) NewAppVersion = "2.1.4";
             IsUpdateDownloaded = false;
-            IsUpdateAvalable = true;
+            IsUpdateAvailable = true;
             await OpenUpdateMessageWindow(true).ConfigureAwait(false);
         }
 
@@ -307,7 +307,7 @@ namespace TimeTracking.Providers
             {
                 _logger.LogError("error durring the update: " + e.Message, e);
                 IsUpdateDownloaded = false;
-                IsUpdateAvalable = false;
+                IsUpdateAvailable = false;
             }
 
             return false;
@@ -347,7 +347,7 @@ namespace TimeTracking.Providers
                 {
                     _logger.LogInformation("Update not downloaded");
                     IsUpdateDownloaded = false;
-                    IsUpdateAvalable = false;
+                    IsUpdateAvailable = false;
                     _isUpdateProcessRunning = false;
                 }
             }
@@ -356,7 +356,7 @@ namespace TimeTracking.Providers
                 _logger.LogInformation("error durring the update: " + e.Message);
                 _logger.LogError("error durring the update: " + e.Message, e);
                 IsUpdateDownloaded = false;
-                IsUpdateAvalable = false;
+                IsUpdateAvailable = false;
                 _isUpdateProcessRunning = false;
                 ElectronNET.API.Electron.App.Exit(0);
             }

@@ -34,7 +34,7 @@ namespace TimeTracking.Services
         }
 
 
-        private void _appStateService_OnChangedDateTimeAllert()
+        private void _appStateService_OnChangedDateTimeAlert()
         {
             FireWindow().Wait();
         }

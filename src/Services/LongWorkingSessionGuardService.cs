@@ -65,7 +65,7 @@ public class LongWorkingSessionGuardService : IDisposable
             config.GetValue<double>("LongWorkingSessionLimitHours", 4));
         delegationLimit =  TimeSpan.FromHours(9);
         _logger.LogInformation("LongWorkingSessionGuardService config");
-        _timer.Elapsed += GuardWindowTimwrElapsed;
+        _timer.Elapsed += GuardWindowTimerElapsed;
         _timer.Interval = GetTimeForTimer();
         _appStateService.OnIsWorkTimeCountingChanged += AppStateService_OnIsWorkTimeCountingChanged;
         _resumeDetectionService.OnSystemResumed += OnSystemResumed;
@@ -127,7 +127,7 @@ public class LongWorkingSessionGuardService : IDisposable
             _longSessionLimit);
     }
 
-    private async void GuardWindowTimwrElapsed(object sender, System.Timers.ElapsedEventArgs e)
+    private async void GuardWindowTimerElapsed(object sender, System.Timers.ElapsedEventArgs e)
     {
         _timer.Stop();
         try

@@ -442,12 +442,12 @@ namespace TimeTracking.Services
 
                 // Counted time is recorded up to the midnight boundary (00:00:00), clamped at 0
                 // to avoid negative elapsed values.
-                int logAtLogout = pendingTaskSnapshot.startDate.HasValue
+                int countedSecondsAtMidnight = pendingTaskSnapshot.startDate.HasValue
                     ? (int)Math.Max(0, (midnight - pendingTaskSnapshot.startDate.Value).TotalSeconds)
                     : 0;
                 _logger.LogInformation(
                     "MidnightContinuationGuardService: finalizing midnight crossing for task '{Task}'. ShownDate:{ShownDate:yyyy-MM-dd}, Confirmed:{Confirmed}, CountedSeconds:{CountedSeconds}",
-                    pendingTaskSnapshot.TaskNumberWithName, shownDate, confirmed, logAtLogout);
+                    pendingTaskSnapshot.TaskNumberWithName, shownDate, confirmed, countedSecondsAtMidnight);
 
                 // 2. Stop active work time in DB (closing the day at midnight with the appropriate
                 //    FinishStatus, without opening a new wizard entry).
@@ -456,7 +456,7 @@ namespace TimeTracking.Services
                 ? FinishStatus.FinishByUser
                 : FinishStatus.AutoFinishDueToUserInactivity;
 
-                _workingTimeService.StopTaskAtMidnightWithoutNewEntry(logAtLogout, finishStatus);
+                _workingTimeService.StopTaskAtMidnightWithoutNewEntry(countedSecondsAtMidnight, finishStatus);
                 _appStateService.NotifyOnWorkTimeCountingChangedOnBackend();
                 _workingTimeService.RequestImmediateReverseSync();
 

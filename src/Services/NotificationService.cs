@@ -42,7 +42,7 @@ namespace TimeTracking.Services
             Console.WriteLine($"[NotificationService] GetNotificationsAsync started...");
             var lastNotificationDateTask = _userProfileService.GetUserLastNotificationDateAsync();
 
-            var newRoot = await _rennetiaApiWrapper.GeNotificationsAsync().ConfigureAwait(false);
+            var newRoot = await _rennetiaApiWrapper.GetNotificationsAsync().ConfigureAwait(false);
             Console.WriteLine($"[NotificationService] API returned: {(newRoot != null ? $"{newRoot.Items?.Count ?? 0} items, Total={newRoot.Total}" : "null")}");
             if (newRoot == null)
             {
@@ -163,7 +163,7 @@ namespace TimeTracking.Services
 
         public async Task<bool> CheckNewNotificationsAsync()
         {
-            var fetchedRoot = await _rennetiaApiWrapper.GeNewNotificationsCountAsync().ConfigureAwait(false);
+            var fetchedRoot = await _rennetiaApiWrapper.GetNewNotificationsCountAsync().ConfigureAwait(false);
             if (fetchedRoot != null && _notificationRoot != null && (fetchedRoot.NewNotifications > _notificationRoot.NewNotifications || fetchedRoot.NewReminders > _notificationRoot.NewReminders))
             {
             }

@@ -32,7 +32,7 @@ namespace TimeTracking.Services
 
         public DateTime? GetCurrentRunningTaskStartTime()
         {
-            return LastDownloadedWorkingTasks?.FirstOrDefault(w => w.IsRunning)?.GetStartDateCorTimeCounting();
+            return LastDownloadedWorkingTasks?.FirstOrDefault(w => w.IsRunning)?.GetStartDateForTimeCounting();
         }
 
         public async Task<List<WorkingTask>?> GetTasksAsync()

@@ -26,7 +26,7 @@ namespace TimeTracking.Services
             timerTime = 1000 * 60 * 15; // 15 min
             _logger.LogInformation("WorkWithoutTimeRegisterGuardService config");
             _enableGuard = _config.GetValue<bool>("EnableWorkWithoutTimeRegisterGuard", true);
-            _timer.Elapsed += GuardWindowTimwrElapsed;
+            _timer.Elapsed += GuardWindowTimerElapsed;
             _timer.Interval = timerTime;
             _appStateService.OnIsWorkTimeCountingChanged += AppStateService_OnIsWorkTimeCountingChanged;
             _appStateService.OnUserLogIn += () => AppStateService_OnIsWorkTimeCountingChanged();
@@ -54,7 +54,7 @@ namespace TimeTracking.Services
             }
         }
 
-        private async void GuardWindowTimwrElapsed(object sender, System.Timers.ElapsedEventArgs e)
+        private async void GuardWindowTimerElapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
             _timer.Stop();
             if (!_enableGuard)

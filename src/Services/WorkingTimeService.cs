@@ -21,7 +21,7 @@ public class WorkingTimeService : IDisposable
     private static readonly TimeSpan ReverseSyncInterval = TimeSpan.FromSeconds(45);
     private static readonly TimeSpan ImmediateReverseSyncMinGap = TimeSpan.FromSeconds(2);
     private Timer backgroundSaveWorkTimeToApi = new Timer { AutoReset = false };
-    private object pblock = new object();
+    private object dbLock = new object();
     private DateTime _lastApiReverseSync = DateTime.MinValue;
     private DateTime _lastImmediateReverseSyncRequest = DateTime.MinValue;
     private bool _disposed;
@@ -44,7 +44,7 @@ public class WorkingTimeService : IDisposable
     public void LastConf()
     {
         var changed = CheckNotSavedWorkingTimeOnStart();
-        lock (pblock)
+        lock (dbLock)
         {
             using (var db = new Context())
             {
@@ -53,15 +53,15 @@ public class WorkingTimeService : IDisposable
             }
         }
 
-        _logger.LogDebug("BackgroudTimeSynchronizer");
-        BackgroudTimeSynchronizer(null, null);
+        _logger.LogDebug("BackgroundTimeSynchronizer");
+        BackgroundTimeSynchronizer(null, null);
         if (changed)
         {
             _logger.LogDebug("NotifyOnWorkTimeCountingChangedOnBackend");
             _appStateService.NotifyOnWorkTimeCountingChangedOnBackend();
         }
 
-        backgroundSaveWorkTimeToApi.Elapsed += BackgroudTimeSynchronizer;
+        backgroundSaveWorkTimeToApi.Elapsed += BackgroundTimeSynchronizer;
         backgroundSaveWorkTimeToApi.Interval = 60000;
         backgroundSaveWorkTimeToApi.Enabled = true;
         backgroundSaveWorkTimeToApi.AutoReset = true;
@@ -73,7 +73,7 @@ public class WorkingTimeService : IDisposable
         _logger.LogDebug("SendClosedOnRestart Disconnected");
         _appStateService.OnUserLogIn -= SendClosedOnRestart;
 
-        lock (pblock)
+        lock (dbLock)
         {
             using (var db = new Context())
             {
@@ -81,17 +81,17 @@ public class WorkingTimeService : IDisposable
                 foreach (var workTime in oldWorkTimes)
                 {
                     _logger.LogDebug($"Sand worktime: id:{workTime.Id}, rev:{workTime.RevId}, time:{workTime.TimeAmount} on CheckNotSavedWorkingTimeOnStart");
-                    if (CheckIfTimeIfForCurrentUser(workTime))
+                    if (CheckIfTimeIsForCurrentUser(workTime))
                     {
                         if (_rennetiaApiWrapper.SaveWorkingTimeAsync(workTime).Result)
                         {
-                            _logger.LogDebug($"Send to Api finished worktime: id:{workTime.Id}, rev:{workTime.RevId}, time:{workTime.TimeAmount}, start: {workTime.StartDate}, stop: {workTime.StopDate} on BackgroudTimeSynchronizer on CheckNotSavedWorkingTimeOnStart");
+                            _logger.LogDebug($"Send to Api finished worktime: id:{workTime.Id}, rev:{workTime.RevId}, time:{workTime.TimeAmount}, start: {workTime.StartDate}, stop: {workTime.StopDate} on BackgroundTimeSynchronizer on CheckNotSavedWorkingTimeOnStart");
                             workTime.IsStoppedAndSync = !workTime.HasErrorDuringSync;
                             workTime.LastSyncDateTime = DateTime.UtcNow;
                         }
                         else
                         {
-                            _logger.LogError($"Error in BackgroudTimeSynchronizer, durring save finished workTime, : id:{workTime.Id}, rev:{workTime.RevId}, time:{workTime.TimeAmount}, start: {workTime.StartDate}, stop: {workTime.StopDate} ");
+                            _logger.LogError($"Error in BackgroundTimeSynchronizer, durring save finished workTime, : id:{workTime.Id}, rev:{workTime.RevId}, time:{workTime.TimeAmount}, start: {workTime.StartDate}, stop: {workTime.StopDate} ");
                         }
                     }
                 }
@@ -107,7 +107,7 @@ public class WorkingTimeService : IDisposable
         bool result = false;
         try
         {
-            lock (pblock)
+            lock (dbLock)
             {
                 using (Context db = new Context())
                 {
@@ -133,17 +133,17 @@ public class WorkingTimeService : IDisposable
                         w.FinishStatus = (int)FinishStatus.AutoFinishAfterAppRestart;
                         changed = true;
                         _logger.LogDebug($"Update worktime: id:{w.Id}, rev:{w.RevId}, time:{w.TimeAmount}, delegation:{w.IsDelegation} on CheckNotSavedWorkingTimeOnStart");
-                        if (CheckIfTimeIfForCurrentUser(w))
+                        if (CheckIfTimeIsForCurrentUser(w))
                         {
                             if (_rennetiaApiWrapper.SaveWorkingTimeAsync(w).Result)
                             {
-                                _logger.LogDebug($"Send to Api finished worktime: id:{w.Id}, rev:{w.RevId}, time:{w.TimeAmount}, start: {w.StartDate}, stop: {w.StopDate}, delegation:{w.IsDelegation} on BackgroudTimeSynchronizer on CheckNotSavedWorkingTimeOnStart");
+                                _logger.LogDebug($"Send to Api finished worktime: id:{w.Id}, rev:{w.RevId}, time:{w.TimeAmount}, start: {w.StartDate}, stop: {w.StopDate}, delegation:{w.IsDelegation} on BackgroundTimeSynchronizer on CheckNotSavedWorkingTimeOnStart");
                                 w.IsStoppedAndSync = !w.HasErrorDuringSync;
                                 w.LastSyncDateTime = DateTime.UtcNow;
                             }
                             else
                             {
-                                _logger.LogError($"Error in BackgroudTimeSynchronizer, durring save finished workTime, : id:{w.Id}, rev:{w.RevId}, time:{w.TimeAmount}, start: {w.StartDate}, stop: {w.StopDate}, delegation:{w.IsDelegation} ");
+                                _logger.LogError($"Error in BackgroundTimeSynchronizer, durring save finished workTime, : id:{w.Id}, rev:{w.RevId}, time:{w.TimeAmount}, start: {w.StartDate}, stop: {w.StopDate}, delegation:{w.IsDelegation} ");
                             }
                         }
                     }
@@ -164,7 +164,7 @@ public class WorkingTimeService : IDisposable
 
     public bool SyncRunningTaskWithWB(List<WorkingTask> runningWorkTimes)
     {
-        lock (pblock)
+        lock (dbLock)
         {
             using (var db = new Context())
             {
@@ -197,7 +197,7 @@ public class WorkingTimeService : IDisposable
 
                         foreach (var duplicate in activeRows.Where(t => t.Id != keeper.Id))
                         {
-                            duplicate.StopDate = GetRoundDateTimetofullSeconds().GetValueOrDefault();
+                            duplicate.StopDate = GetRoundDateTimeToFullSeconds().GetValueOrDefault();
                             duplicate.TimeAmount = (int)Math.Max(1, (duplicate.StopDate - duplicate.StartDate).TotalSeconds);
                             duplicate.IsStopped = true;
                             duplicate.FinishStatus = (int)FinishStatus.AutoFinishDueToAppUpdate;
@@ -225,7 +225,7 @@ public class WorkingTimeService : IDisposable
                             RevId = wt.RevisionId,
                             TaskId = wt.TaskId,
                             StartDate = wt.startDate.Value,
-                            StopDate = GetRoundDateTimetofullSeconds().GetValueOrDefault(),
+                            StopDate = GetRoundDateTimeToFullSeconds().GetValueOrDefault(),
                             IsStartedAndSync = true,
                             LastSyncDateTime = DateTime.UtcNow,
                             IsDelegation = wt.IsDelegation
@@ -293,7 +293,7 @@ public class WorkingTimeService : IDisposable
     {
         try
         {
-            lock (pblock)
+            lock (dbLock)
             {
                 using (var db = new Context())
                 {
@@ -376,7 +376,7 @@ public class WorkingTimeService : IDisposable
 
             _ = Task.Run(() =>
             {
-                BackgroudTimeSynchronizer(null, null);
+                BackgroundTimeSynchronizer(null, null);
                 _appStateService.NotifyOnWorkTimeChanged();
             });
         }
@@ -449,7 +449,7 @@ public class WorkingTimeService : IDisposable
                 return;
             }
 
-            lock (pblock)
+            lock (dbLock)
             {
                 using (var db = new Context())
                 {
@@ -468,7 +468,7 @@ public class WorkingTimeService : IDisposable
 
             _ = Task.Run(() =>
             {
-                BackgroudTimeSynchronizer(null, null);
+                BackgroundTimeSynchronizer(null, null);
                 _appStateService.NotifyOnWorkTimeChanged();
             });
         }
@@ -481,7 +481,7 @@ public class WorkingTimeService : IDisposable
 
 
 
-    private static DateTime? GetRoundDateTimetofullSeconds(DateTime? date = null)
+    private static DateTime? GetRoundDateTimeToFullSeconds(DateTime? date = null)
     {
         if (!date.HasValue || date.Value == DateTime.MinValue)
             return new DateTime(
@@ -521,8 +521,8 @@ public class WorkingTimeService : IDisposable
             stopDate = DateTime.Now.AtMidnight().AddSeconds(-1);
             startDateTime = DateTime.Now.AtMidnight();
         }
-        stopDate = GetRoundDateTimetofullSeconds(stopDate);
-        startDateTime = GetRoundDateTimetofullSeconds(startDateTime);
+        stopDate = GetRoundDateTimeToFullSeconds(stopDate);
+        startDateTime = GetRoundDateTimeToFullSeconds(startDateTime);
 
         WorkTime wt = new WorkTime(_appStateService.UserLogin)
         {
@@ -535,7 +535,7 @@ public class WorkingTimeService : IDisposable
 
         try
         {
-            lock (pblock)
+            lock (dbLock)
             {
                 using (var db = new Context())
                 {
@@ -556,7 +556,7 @@ public class WorkingTimeService : IDisposable
                     db.SaveChanges();
                 }
             }
-            _ = Task.Run(() => BackgroudTimeSynchronizer(null, null));
+            _ = Task.Run(() => BackgroundTimeSynchronizer(null, null));
         }
         catch (Exception ex)
         {
@@ -567,11 +567,11 @@ public class WorkingTimeService : IDisposable
 
     public void StopTaskAtMidnightWithoutNewEntry(int countedSeconds, FinishStatus closeStatus = FinishStatus.AutoFinishDueToMidnightCrossing)
     {
-        var stopDate = GetRoundDateTimetofullSeconds(DateTime.Now.AtMidnight().AddSeconds(-1)).GetValueOrDefault();
+        var stopDate = GetRoundDateTimeToFullSeconds(DateTime.Now.AtMidnight().AddSeconds(-1)).GetValueOrDefault();
 
         try
         {
-            lock (pblock)
+            lock (dbLock)
             {
                 using (var db = new Context())
                 {
@@ -593,7 +593,7 @@ public class WorkingTimeService : IDisposable
             }
             _ = Task.Run(() =>
             {
-                BackgroudTimeSynchronizer(null, null);
+                BackgroundTimeSynchronizer(null, null);
                 _appStateService.NotifyOnWorkTimeChanged();
             });
         }
@@ -605,7 +605,7 @@ public class WorkingTimeService : IDisposable
 
     public void CreateContinuationEntryAtMidnight(WorkingTask task)
     {
-        var startDateTime = GetRoundDateTimetofullSeconds(DateTime.Now.AtMidnight()).GetValueOrDefault();
+        var startDateTime = GetRoundDateTimeToFullSeconds(DateTime.Now.AtMidnight()).GetValueOrDefault();
 
         WorkTime wt = new WorkTime(_appStateService.UserLogin)
         {
@@ -618,7 +618,7 @@ public class WorkingTimeService : IDisposable
 
         try
         {
-            lock (pblock)
+            lock (dbLock)
             {
                 using (var db = new Context())
                 {
@@ -631,7 +631,7 @@ public class WorkingTimeService : IDisposable
 
             _ = Task.Run(() =>
             {
-                BackgroudTimeSynchronizer(null, null);
+                BackgroundTimeSynchronizer(null, null);
                 _appStateService.NotifyOnWorkTimeChanged();
             });
         }
@@ -645,7 +645,7 @@ public class WorkingTimeService : IDisposable
     {
         try
         {
-            lock (pblock)
+            lock (dbLock)
             {
                 using (var db = new Context())
                 {
@@ -658,7 +658,7 @@ public class WorkingTimeService : IDisposable
 
                     foreach (var workTime in query)
                     {
-                        workTime.StopDate = GetRoundDateTimetofullSeconds(stopDatetime).GetValueOrDefault();
+                        workTime.StopDate = GetRoundDateTimeToFullSeconds(stopDatetime).GetValueOrDefault();
                         workTime.TimeAmount = (int)(workTime.StopDate - workTime.StartDate).TotalSeconds;
                         workTime.CountedSeconds = 0;
                         workTime.IsStopped = true;
@@ -671,13 +671,13 @@ public class WorkingTimeService : IDisposable
                 }
             }
             if (!synchronized) _ = Task.Run(() => {
-                BackgroudTimeSynchronizer(null, null);
+                BackgroundTimeSynchronizer(null, null);
                 _appStateService.NotifyOnWorkTimeChanged();
                 _logger.LogDebug($"NotifyOnWorkTimeChanged");
             });
             else
             {
-                BackgroudTimeSynchronizer(null, null);
+                BackgroundTimeSynchronizer(null, null);
                 _appStateService.NotifyOnWorkTimeChanged();
                 _logger.LogDebug($"NotifyOnWorkTimeChanged");
             }
@@ -692,13 +692,13 @@ public class WorkingTimeService : IDisposable
     {
         try
         {
-            lock (pblock)
+            lock (dbLock)
             {
                 using (var db = new Context())
                 {
                     foreach (var workTime in db.WorkTime.Where(w => w.IsStopped == false && w.HasErrorDuringSync == false))
                     {
-                        workTime.StopDate = GetRoundDateTimetofullSeconds().GetValueOrDefault();
+                        workTime.StopDate = GetRoundDateTimeToFullSeconds().GetValueOrDefault();
                         workTime.TimeAmount = status == FinishStatus.FinishByUser ? (int)(workTime.StopDate - workTime.StartDate).TotalSeconds : 1;
                         workTime.CountedSeconds = countedSeconds;
                         workTime.IsStopped = true;
@@ -711,13 +711,13 @@ public class WorkingTimeService : IDisposable
                 }
             }
             if (!synchronized) _ = Task.Run(() => {
-                BackgroudTimeSynchronizer(null, null);
+                BackgroundTimeSynchronizer(null, null);
                 _appStateService.NotifyOnWorkTimeChanged();
                 _logger.LogDebug($"NotifyOnWorkTimeChanged");
             });
             else
             {
-                BackgroudTimeSynchronizer(null, null);
+                BackgroundTimeSynchronizer(null, null);
                 _appStateService.NotifyOnWorkTimeChanged();
                 _logger.LogDebug($"NotifyOnWorkTimeChanged");
             }
@@ -752,7 +752,7 @@ public class WorkingTimeService : IDisposable
     {
         backgroundSaveWorkTimeToApi.Stop();
         _logger.LogInformation($"StopAllAndSync");
-        lock (pblock)
+        lock (dbLock)
         {
             using (var db = new Context())
             {
@@ -764,13 +764,13 @@ public class WorkingTimeService : IDisposable
                     var list = db.WorkTime.Where(w => w.IsStopped == false && w.HasErrorDuringSync == false);
                     foreach (var workTime in list)
                     {
-                        workTime.StopDate = GetRoundDateTimetofullSeconds().GetValueOrDefault();
+                        workTime.StopDate = GetRoundDateTimeToFullSeconds().GetValueOrDefault();
                         workTime.TimeAmount = (int)(workTime.StopDate - workTime.StartDate).TotalSeconds;
                         workTime.IsStopped = true;
                         workTime.IsStoppedAndSync = false;
                         workTime.FinishStatus = (int)FinishStatus.AutoFinishDueToAppUpdate;
                         _logger.LogInformation($"Update worktime: id:{workTime.Id}, rev:{workTime.RevId}, time:{workTime.TimeAmount}, isStopped:{workTime.IsStopped}, CountedSeconds:{workTime.CountedSeconds}, delegation:{workTime.IsDelegation} on StartAndStopTask");
-                        if (CheckIfTimeIfForCurrentUser(workTime))
+                        if (CheckIfTimeIsForCurrentUser(workTime))
                         {
                             if (_rennetiaApiWrapper.SaveWorkingTimeAsync(workTime).Result)
                             {
@@ -780,7 +780,7 @@ public class WorkingTimeService : IDisposable
                             }
                             else
                             {
-                                _logger.LogError($"Error in BackgroudTimeSynchronizer, during save finished workTime, : id:{workTime.Id}, rev:{workTime.RevId}, time:{workTime.TimeAmount}, start: {workTime.StartDate}, stop: {workTime.StopDate}, delegation:{workTime.IsDelegation} ");
+                                _logger.LogError($"Error in BackgroundTimeSynchronizer, during save finished workTime, : id:{workTime.Id}, rev:{workTime.RevId}, time:{workTime.TimeAmount}, start: {workTime.StartDate}, stop: {workTime.StopDate}, delegation:{workTime.IsDelegation} ");
                             }
                         }
                         changed = true;
@@ -794,12 +794,12 @@ public class WorkingTimeService : IDisposable
         _appStateService.NotifyAllStoppedAndSync();
     }
 
-    private bool CheckIfTimeIfForCurrentUser(WorkTime w)
+    private bool CheckIfTimeIsForCurrentUser(WorkTime w)
     {
         return true; 
     }
 
-    private void BackgroudTimeSynchronizer(object sender, System.Timers.ElapsedEventArgs e)
+    private void BackgroundTimeSynchronizer(object sender, System.Timers.ElapsedEventArgs e)
     {
         backgroundSaveWorkTimeToApi.Enabled = false;
         bool changedState = false;
@@ -814,7 +814,7 @@ public class WorkingTimeService : IDisposable
             }
 
             bool changed = false;
-            lock (pblock)
+            lock (dbLock)
             {
                 using (var db = new Context())
                 {
@@ -833,7 +833,7 @@ public class WorkingTimeService : IDisposable
                         && t.LastSyncDateTime < liveSyncTier);
                     foreach (var workTime in currentRunning)
                     {
-                        if (CheckIfTimeIfForCurrentUser(workTime))
+                        if (CheckIfTimeIsForCurrentUser(workTime))
                         {
                             if (_rennetiaApiWrapper.SaveWorkingTimeAsync(workTime).Result)
                             {
@@ -845,11 +845,11 @@ public class WorkingTimeService : IDisposable
                                 }
                                 workTime.LastSyncDateTime = DateTime.UtcNow;
                                 MergeOnServerIdConflict(db, workTime);
-                                _logger.LogDebug($"Send to Api update of worktime: id:{workTime.Id}, rev:{workTime.RevId}, start: {workTime.StartDate}, current stop: {workTime.StopDate}, delegation:{workTime.IsDelegation} on BackgroudTimeSynchronizer 1");
+                                _logger.LogDebug($"Send to Api update of worktime: id:{workTime.Id}, rev:{workTime.RevId}, start: {workTime.StartDate}, current stop: {workTime.StopDate}, delegation:{workTime.IsDelegation} on BackgroundTimeSynchronizer 1");
                             }
                             else
                             {
-                                _logger.LogError($"Error durring send to Api update of worktime: id:{workTime.Id}, rev:{workTime.RevId}, start: {workTime.StartDate}, delegation:{workTime.IsDelegation} on BackgroudTimeSynchronizer 1");
+                                _logger.LogError($"Error durring send to Api update of worktime: id:{workTime.Id}, rev:{workTime.RevId}, start: {workTime.StartDate}, delegation:{workTime.IsDelegation} on BackgroundTimeSynchronizer 1");
                             }
                         }
                     }
@@ -857,7 +857,7 @@ public class WorkingTimeService : IDisposable
                 }
             }
 
-            lock (pblock)
+            lock (dbLock)
             {
                 using (var db = new Context())
                 {
@@ -884,7 +884,7 @@ public class WorkingTimeService : IDisposable
                 }
             }
 
-            lock (pblock)
+            lock (dbLock)
             {
 
                 using (var db = new Context())
@@ -893,11 +893,11 @@ public class WorkingTimeService : IDisposable
                     var list = db.WorkTime.Where(t => t.IsStopped == true && t.IsStoppedAndSync == false && t.HasErrorDuringSync == false).OrderBy(t => t.StartDate).ToList();
                     foreach (var workTime in list)
                     {
-                        if (CheckIfTimeIfForCurrentUser(workTime))
+                        if (CheckIfTimeIsForCurrentUser(workTime))
                         {
                             if (_rennetiaApiWrapper.SaveWorkingTimeAsync(workTime).Result)
                             {
-                                _logger.LogDebug($"Send to Api finished worktime: localid:{workTime.Id},ServerId:{workTime.ServerId} rev:{workTime.RevId}, time:{workTime.TimeAmount}, start: {workTime.StartDate}, stop: {workTime.StopDate}, delegation:{workTime.IsDelegation} on BackgroudTimeSynchronizer 2");
+                                _logger.LogDebug($"Send to Api finished worktime: localid:{workTime.Id},ServerId:{workTime.ServerId} rev:{workTime.RevId}, time:{workTime.TimeAmount}, start: {workTime.StartDate}, stop: {workTime.StopDate}, delegation:{workTime.IsDelegation} on BackgroundTimeSynchronizer 2");
                                 changedState = true;
                                 workTime.IsStoppedAndSync = !workTime.HasErrorDuringSync;
                                 workTime.LastSyncDateTime = DateTime.UtcNow;
@@ -906,22 +906,22 @@ public class WorkingTimeService : IDisposable
                             }
                             else
                             {
-                                _logger.LogError($"Error in BackgroudTimeSynchronizer, durring save finished workTime, : id:{workTime.Id}, rev:{workTime.RevId}, time:{workTime.TimeAmount}, start: {workTime.StartDate}, stop: {workTime.StopDate}, delegation:{workTime.IsDelegation} ");
+                                _logger.LogError($"Error in BackgroundTimeSynchronizer, durring save finished workTime, : id:{workTime.Id}, rev:{workTime.RevId}, time:{workTime.TimeAmount}, start: {workTime.StartDate}, stop: {workTime.StopDate}, delegation:{workTime.IsDelegation} ");
                             }
                         }
                     }
                     //start
-                    var list2 = db.WorkTime.Where(t => t.StartDate > DateTime.MinValue && t.IsStartedAndSync == false).OrderBy(t => t.StartDate).ToList();
-                    foreach (var workTime in list2)
+                    var startList = db.WorkTime.Where(t => t.StartDate > DateTime.MinValue && t.IsStartedAndSync == false).OrderBy(t => t.StartDate).ToList();
+                    foreach (var workTime in startList)
                     {
                         if (workTime.TimeAmount == 1) workTime.TimeAmount = 0;
-                        if (CheckIfTimeIfForCurrentUser(workTime)) if (_rennetiaApiWrapper.SaveWorkingTimeAsync(workTime).Result)
+                        if (CheckIfTimeIsForCurrentUser(workTime)) if (_rennetiaApiWrapper.SaveWorkingTimeAsync(workTime).Result)
                             {
                                 workTime.IsStartedAndSync = true;
                                 workTime.IsStoppedAndSync = workTime.IsStopped && !workTime.HasErrorDuringSync;
                                 workTime.LastSyncDateTime = DateTime.UtcNow;
                                 MergeOnServerIdConflict(db, workTime);
-                                _logger.LogDebug($"Send to Api started worktime: id:{workTime.Id}, rev:{workTime.RevId}, start: {workTime.StartDate}, delegation:{workTime.IsDelegation} on BackgroudTimeSynchronizer 3");
+                                _logger.LogDebug($"Send to Api started worktime: id:{workTime.Id}, rev:{workTime.RevId}, start: {workTime.StartDate}, delegation:{workTime.IsDelegation} on BackgroundTimeSynchronizer 3");
                                 if (workTime.HasErrorDuringSync)
                                 {
                                     changed = true;
@@ -930,7 +930,7 @@ public class WorkingTimeService : IDisposable
                             }
                             else
                             {
-                                _logger.LogError($"Error durring send to Api started worktime: id:{workTime.Id}, rev:{workTime.RevId}, start: {workTime.StartDate}, delegation:{workTime.IsDelegation} on BackgroudTimeSynchronizer 3");
+                                _logger.LogError($"Error durring send to Api started worktime: id:{workTime.Id}, rev:{workTime.RevId}, start: {workTime.StartDate}, delegation:{workTime.IsDelegation} on BackgroundTimeSynchronizer 3");
                             }
                     }
 
@@ -951,7 +951,7 @@ public class WorkingTimeService : IDisposable
         }
         catch (Exception ex)
         {
-            _logger.LogError(ex, $"Error in BackgroudTimeSynchronizer, {ex.Message}, {Environment.NewLine} Stack: {ex.StackTrace}");
+            _logger.LogError(ex, $"Error in BackgroundTimeSynchronizer, {ex.Message}, {Environment.NewLine} Stack: {ex.StackTrace}");
         }
         finally
         {
@@ -973,7 +973,7 @@ public class WorkingTimeService : IDisposable
 
             bool activeRevisionChanged = false;
 
-            lock (pblock)
+            lock (dbLock)
             {
                 using (var db = new Context())
                 {
@@ -1095,7 +1095,7 @@ public class WorkingTimeService : IDisposable
 
     private bool CleanupDuplicateActiveRowsByTaskRevision(Context db, string source)
     {
-        var now = GetRoundDateTimetofullSeconds().GetValueOrDefault();
+        var now = GetRoundDateTimeToFullSeconds().GetValueOrDefault();
         bool changed = false;
 
         var duplicateGroups = db.WorkTime
@@ -1132,7 +1132,7 @@ public class WorkingTimeService : IDisposable
 
     private void UpdateActiveWorkTimesLocalSnapshot(Context db)
     {
-        var now = GetRoundDateTimetofullSeconds().GetValueOrDefault();
+        var now = GetRoundDateTimeToFullSeconds().GetValueOrDefault();
         var activeRows = db.WorkTime
             .Where(w => w.IsStopped == false && w.HasErrorDuringSync == false)
             .ToList();

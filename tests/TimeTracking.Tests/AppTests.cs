@@ -235,7 +235,7 @@ public class AppTests
         Assert.True(list.Single(t => t.TaskId == 204).IsPinned);
         var running = list.Single(t => t.RevisionId == 2011);
         Assert.True(running.IsRunning);
-        Assert.Equal(start.ToString("g"), running.GetStartDateCorTimeCounting()?.ToString("g"));
+        Assert.Equal(start.ToString("g"), running.GetStartDateForTimeCounting()?.ToString("g"));
         Assert.Equal(TimeSpan.FromSeconds(99999), running.TotalTimeAmount);
         await tasks.SetTaskPinnedAsync(204, false);
         var stop = working with { timeAmount = 60, stopDateTime = $"{start.AddMinutes(1):yyyy-MM-dd HH:mm:ss}", finished = 1, status = 1 };
@@ -255,7 +255,7 @@ public class AppTests
 
         var task = Assert.Single(await app.Get<TaskService>().GetLocalTasksAsync(), t => t.IsRunning);
 
-        Assert.Equal((1051, localStart.ToString("g")), (task.RevisionId, task.GetStartDateCorTimeCounting()?.ToString("g")));
+        Assert.Equal((1051, localStart.ToString("g")), (task.RevisionId, task.GetStartDateForTimeCounting()?.ToString("g")));
         app.Get<WorkingTimeService>().StopTask(0, FinishStatus.FinishByUser, synchronized: true);
     }
 

@@ -58,7 +58,7 @@ namespace TimeTracking.QuartzScheduler.Schedulers
                 _logger.LogInformation($"GuardMidnigthWorkingTime found active workingTime {wt}");
 
                 DateTime? previousActivity; //Używane tylko jeśli ktoś pikuje w nocy >20 minut (długa przerwa)
-                bool wasLongerBreak = _appStateService.HasLongBreaker(TimeSpan.FromMinutes(20), out previousActivity);
+                bool wasLongerBreak = _appStateService.HasBreakLongerThan(TimeSpan.FromMinutes(20), out previousActivity);
 
                 TimeSpan timeSinceMidnight = DateTime.Now.TimeOfDay;
                 TimeSpan maxAllowedTimeAfterMidnight = TimeSpan.FromMinutes(5);
@@ -144,7 +144,7 @@ namespace TimeTracking.QuartzScheduler.Schedulers
         Task IJob.Execute(IJobExecutionContext context)
         {
             _logger.LogInformation($"Run NotificationRefreshJob JOB");
-            _appStateService.SetRefreshNofitication();
+            _appStateService.SetRefreshNotification();
 
             return Task.FromResult(() => true);
         }
