@@ -76,7 +76,7 @@ namespace TimeTracking.API
             List<WorkingTaskDTO> workingTasks = new List<WorkingTaskDTO>();
 
             if (string.IsNullOrEmpty(_localStorageProvider.AccessToken))
-                return await Task.FromResult(new List<WorkingTask>());
+                return new List<WorkingTask>();
 
             var stringResult = string.Empty;
             try
@@ -85,9 +85,8 @@ namespace TimeTracking.API
                 _logger.LogDebug("GetWorkingTasksAsync result:" + stringResult);
                 if (!string.IsNullOrWhiteSpace(stringResult))
                 {
-                    var root =
+                    workingTasks =
                     JsonSerializer.Deserialize<List<WorkingTaskDTO>>(stringResult, options);
-                    workingTasks = root;
                 }
                 else
                 {
@@ -121,9 +120,8 @@ namespace TimeTracking.API
 
                 if (!string.IsNullOrWhiteSpace(stringResult))
                 {
-                    var root =
+                    return
                     JsonSerializer.Deserialize<NotificationRoot>(stringResult,options);
-                    return root;
                 }
 
             }
@@ -459,14 +457,14 @@ namespace TimeTracking.API
             TaskName = obj.drawName,
             TaskNumber = obj.drawNumber,
             TotalTimeAmount = new TimeSpan(obj.workingTime * TimeSpan.TicksPerSecond),
-            IsRunning = obj.finished==0?true:false,
+            IsRunning = obj.finished==0,
             startDate = obj.finished==0?obj.startDateTime:null,
             ParentDrawName= obj.parentDrawName,
             ParentDrawNumber = obj.parentDrawNumber,
             ParentProjectName = obj.parentProjectName,
             TaskType = obj.taskType,
             ParentRevNumber = obj.parentRevNumber,
-            IsDelegation = obj.delegation.GetValueOrDefault()==1?true:false,
+            IsDelegation = obj.delegation.GetValueOrDefault()==1,
             Category = obj.category,
             PriorityArrangement = obj.PriorityArrangement ?? 99,
             PriorityName = obj.PriorityName,

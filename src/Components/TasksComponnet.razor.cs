@@ -176,13 +176,13 @@ public class TasksComponnet : ComponentBase, IDisposable
         foreach (var task in GetFilteredTasks().Where(t => !t.IsRunning))
         {
             __builder.OpenComponent<TimeTracking.Components.Subcomponents.TaskComponent>(100);
-            __builder.AddComponentParameter(101, "task", (object)task);
-            __builder.AddComponentParameter(102, "IsPinned", (object)task.IsPinned);
-            __builder.AddComponentParameter(103, "TogglePin", (Microsoft.AspNetCore.Components.EventCallback<int>)Microsoft.AspNetCore.Components.EventCallback.Factory.Create<int>(this, TogglePin));
-            __builder.AddComponentParameter(104, "StartPressed", (Microsoft.AspNetCore.Components.EventCallback<int>)Microsoft.AspNetCore.Components.EventCallback.Factory.Create<int>(this, StartTaskProcedure));
-            __builder.AddComponentParameter(105, "StopPressed", (Microsoft.AspNetCore.Components.EventCallback<int>)Microsoft.AspNetCore.Components.EventCallback.Factory.Create<int>(this, StopTaskProcedure));
-            __builder.AddComponentParameter(106, "TurnOnTooltip", (Microsoft.AspNetCore.Components.EventCallback<TimeTracking.Model.ToolTipDTO>)Microsoft.AspNetCore.Components.EventCallback.Factory.Create<TimeTracking.Model.ToolTipDTO>(this, TurnOnTooltip));
-            __builder.AddComponentParameter(107, "TurnOffTooltip", (Microsoft.AspNetCore.Components.EventCallback)Microsoft.AspNetCore.Components.EventCallback.Factory.Create(this, TurnOffTooltip));
+            __builder.AddComponentParameter(101, "task", task);
+            __builder.AddComponentParameter(102, "IsPinned", task.IsPinned);
+            __builder.AddComponentParameter(103, "TogglePin", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<int>(this, TogglePin));
+            __builder.AddComponentParameter(104, "StartPressed", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<int>(this, StartTaskProcedure));
+            __builder.AddComponentParameter(105, "StopPressed", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<int>(this, StopTaskProcedure));
+            __builder.AddComponentParameter(106, "TurnOnTooltip", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<TimeTracking.Model.ToolTipDTO>(this, TurnOnTooltip));
+            __builder.AddComponentParameter(107, "TurnOffTooltip", Microsoft.AspNetCore.Components.EventCallback.Factory.Create(this, TurnOffTooltip));
             __builder.CloseComponent();
         }
         __builder.CloseElement();
@@ -330,13 +330,13 @@ public class TasksComponnet : ComponentBase, IDisposable
         if (string.IsNullOrWhiteSpace(Filter))
             return baseList.OrderByDescending(t => t.IsRunning);
 
-        var searchPredicate = new List<Predicate<Object>>
+        var searchPredicate = new List<Predicate<WorkingTask>>
         {
-            o => ((WorkingTask)o).IsRunning,
-            o => ((WorkingTask)o).ProjectCode.ToLower(CultureInfo.InvariantCulture).Contains(Filter.ToLower(CultureInfo.InvariantCulture)),
-            o => ((WorkingTask)o).TaskName.ToLower(CultureInfo.InvariantCulture).Contains(Filter.ToLower(CultureInfo.InvariantCulture)),
-            o => ((WorkingTask)o).TaskNumber.ToLower(CultureInfo.InvariantCulture).Contains(Filter.ToLower(CultureInfo.InvariantCulture)),
-            o => ((WorkingTask)o).ParentDrawName?.ToLower(CultureInfo.InvariantCulture).Contains(Filter.ToLower(CultureInfo.InvariantCulture)) ?? false
+            o => o.IsRunning,
+            o => o.ProjectCode.ToLower(CultureInfo.InvariantCulture).Contains(Filter.ToLower(CultureInfo.InvariantCulture)),
+            o => o.TaskName.ToLower(CultureInfo.InvariantCulture).Contains(Filter.ToLower(CultureInfo.InvariantCulture)),
+            o => o.TaskNumber.ToLower(CultureInfo.InvariantCulture).Contains(Filter.ToLower(CultureInfo.InvariantCulture)),
+            o => o.ParentDrawName?.ToLower(CultureInfo.InvariantCulture).Contains(Filter.ToLower(CultureInfo.InvariantCulture)) ?? false
         }.Or();
 
         return baseList.FindAll(searchPredicate).OrderByDescending(t => t.IsRunning);

@@ -86,8 +86,7 @@ namespace TimeTracking.Model
 
         private bool TryImport()
         {
-            string sqlcs = "Data Source=" + _dbPath + ";Cache=Shared";
-            LegacyContext.cs = sqlcs;
+            LegacyContext.cs = "Data Source=" + _dbPath + ";Cache=Shared";
 
             LegacyContext legacyContext = new LegacyContext();
             try

@@ -77,8 +77,7 @@ namespace TimeTracking.Model
         }
         public string ProjectOrParentProjectName { 
             get {  
-                string ProjOrPrendProj = IsSubtaskOrTicket ? ParentProjectName?? "" : ProjectCode?? ""; 
-                return ProjOrPrendProj;
+                return IsSubtaskOrTicket ? ParentProjectName?? "" : ProjectCode?? "";
             } 
         }
         public string TaskNumberWithRevision => !IsSubtaskOrTicket ? TaskNumber + " " + RevisionNumberWithSufix + " " : ParentDrawNumber + " " + RevisionNumberWithSufix + " ";

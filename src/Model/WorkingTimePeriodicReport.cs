@@ -29,7 +29,7 @@ namespace TimeTracking.Model
                     prefix = totalAmount.Ticks < 0 ? "-" : "+";
                 }
                 prefix += $"{Math.Abs((int)totalAmount.TotalHours):d2}";
-                return "" + prefix + ":" + $"{Math.Abs(totalAmount.Minutes):d2}";
+                return prefix + ":" + $"{Math.Abs(totalAmount.Minutes):d2}";
             }
         }
 

@@ -43,7 +43,7 @@ namespace TimeTracking.Providers
             Console.WriteLine($" updater guid {guid}");
             if (ElectronNET.API.HybridSupport.IsElectronActive)
             {
-                _ = Task.Run(() => { var ver = CurrentAppVersion = ElectronNET.API.Electron.App.GetVersionAsync().Result; return ver; });
+                _ = Task.Run(() => CurrentAppVersion = ElectronNET.API.Electron.App.GetVersionAsync().Result);
 
             }
 
@@ -217,8 +217,7 @@ namespace TimeTracking.Providers
         private async Task GetCurrentAppVersionToLog()
         {
             CurrentAppVersion = await ElectronNET.API.Electron.App.GetVersionAsync().ConfigureAwait(false);
-            var info = $" updater guid {guid}, current version {CurrentAppVersion}";
-            _logger.LogInformation(info);
+            _logger.LogInformation($" updater guid {guid}, current version {CurrentAppVersion}");
         }
 
         private void _appStateService_OnAllStoppedAndSyncToAppUpdate()

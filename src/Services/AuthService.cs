@@ -111,8 +111,7 @@ namespace TimeTracking.Services
             {
                 items.Add("refresh_token", refreshToken);
             }
-            var content = new FormUrlEncodedContent(items);
-            return content;
+            return new FormUrlEncodedContent(items);
         }
 
         private async Task<LoginResult> CallOauth(FormUrlEncodedContent encodedContent)

@@ -649,8 +649,7 @@ namespace TimeTracking.Services
                 return;
             }
 
-            TimeTracking.Model.WorkingTask taskToShow = task;
-            CurrentTaskTitle = taskToShow?.TaskNumberWithName ?? "#PREVIEW_002 | Podgląd okna MidnightContinuationGuard";
+            CurrentTaskTitle = task?.TaskNumberWithName ?? "#PREVIEW_002 | Podgląd okna MidnightContinuationGuard";
             CurrentTaskStopDate = DateTime.Now.AddMinutes(15);
 
             IsPostMidnightSummary = false;

@@ -68,9 +68,8 @@ namespace TimeTracking.Services
                 return;
             }
 
-            WorkingTask taskToShow = task;
-            this.CurrentTaskStartDate = taskToShow?.startDate ?? DateTime.Now.AddMinutes(-45);
-            this.CurrentTaskTitle = taskToShow?.TaskNumberWithName ?? "#PREVIEW_003 | Podgląd okna MissingTaskMessage";
+            this.CurrentTaskStartDate = task?.startDate ?? DateTime.Now.AddMinutes(-45);
+            this.CurrentTaskTitle = task?.TaskNumberWithName ?? "#PREVIEW_003 | Podgląd okna MissingTaskMessage";
 
             Startup.Window?.Restore();
             _guardWindow = await _messageWindowFactory.CreateWindowAsync("MissingTaskMessage", true);

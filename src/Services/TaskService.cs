@@ -286,7 +286,7 @@ namespace TimeTracking.Services
                 .GroupBy(w => w.RevId)
                 .ToDictionary(g => g.Key, g => g.Max(x => x.StopDate));
 
-            var list = localTasks
+            return localTasks
                 .Where(t => t.IsActive
                             || userRunningLookup.ContainsKey(t.ServerRevisionId)
                             || runningByTaskIdLookup.ContainsKey(t.ServerTaskId))
@@ -349,8 +349,6 @@ namespace TimeTracking.Services
 
                 return task;
             }).ToList();
-
-            return list;
         }
     }
 }

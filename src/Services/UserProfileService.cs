@@ -221,8 +221,6 @@ namespace TimeTracking.Services
 
         public async Task<string?> GetAvatarFileName()
         {
-            string? imagePath = null;
-
             if (!_appStateService.IsUserLogin)
             {
                 CleanUserAvatar();
@@ -232,7 +230,7 @@ namespace TimeTracking.Services
             var profile = await GetUserProfileAsync().ConfigureAwait(false);
             await EnsureAvatarIsCurrentAsync(profile?.AvatarUri, profile?.AvatarUri).ConfigureAwait(false);
 
-            this.CheckAvatarFilePath(out imagePath);
+            this.CheckAvatarFilePath(out var imagePath);
 
             return imagePath;
         }

@@ -339,8 +339,7 @@ public class WorkingTimeService : IDisposable
                     var stopLocal = stopDateUtc.ToLocalTime();
                     foreach (var w in candidates)
                     {
-                        var effectiveStop = stopLocal < w.StartDate ? w.StartDate.AddSeconds(1) : stopLocal;
-                        w.StopDate = effectiveStop;
+                        w.StopDate = stopLocal < w.StartDate ? w.StartDate.AddSeconds(1) : stopLocal;
                         w.TimeAmount = (int)(w.StopDate - w.StartDate).TotalSeconds;
                         w.IsStopped = true;
                         w.IsStoppedAndSync = false;

@@ -16,7 +16,7 @@ namespace TimeTracking.Services
                 startDateTime = workTime.StartDate.ToString("yyyy-MM-dd HH:mm:ss"),
                 stopDateTime = workTime.StopDate > DateTime.MinValue? workTime.StopDate.ToString("yyyy-MM-dd HH:mm:ss") : null,
                 timeAmount = workTime.TimeAmount,
-                countedSeconds = workTime.CountedSeconds > 0 ?(int?) workTime.CountedSeconds : null,
+                countedSeconds = workTime.CountedSeconds > 0 ? workTime.CountedSeconds : null,
                 finished = workTime.IsStopped ? 1:0,
                 status = workTime.FinishStatus
 
