@@ -69,7 +69,7 @@ public class AppTests
     }
 
     [Fact]
-    public async Task Job2_StoredTokenThatHasExpiredIsRefreshed()
+    public async Task StoredTokenThatHasExpiredIsRefreshed()
     {
         await app.LoginAsync();
         var store = app.Get<LocalStoreSQLiteProvider>();
@@ -107,7 +107,7 @@ public class AppTests
     }
 
     [Fact]
-    public async Task Job5_StartSwitchAndStopArePushedToTheBackend()
+    public async Task StartSwitchAndStopArePushedToTheBackend()
     {
         await app.LoginAsync();
         var tasks = await app.Get<TaskService>().GetTasksAsync();
@@ -260,7 +260,7 @@ public class AppTests
     }
 
     [Fact]
-    public async Task Job6_NotificationsAreFetchedShownOnDesktopMarkedAndRefreshedEveryMinute()
+    public async Task NotificationsAreFetchedShownOnDesktopMarkedAndRefreshedEveryMinute()
     {
         await app.LoginAsync();
         typeof(NotificationService).GetField("_notificationRoot", BindingFlags.Static | BindingFlags.NonPublic)!.SetValue(null, null);
@@ -291,7 +291,7 @@ public class AppTests
     }
 
     [Fact]
-    public async Task Job7_LongWorkingSessionGuardOpensItsWindowAfterTheLimit()
+    public async Task LongWorkingSessionGuardOpensItsWindowAfterTheLimit()
     {
         await app.LoginAsync();
         var (_, row) = await RunningTask(DateTime.Now.AddSeconds(-2));
@@ -314,7 +314,7 @@ public class AppTests
     }
 
     [Fact]
-    public async Task Job7_WorkWithoutTimeRegisterGuardOpensWhenSignedInWithoutARunningTask()
+    public async Task WorkWithoutTimeRegisterGuardOpensWhenSignedInWithoutARunningTask()
     {
         await app.LoginAsync();
         var guard = Create<WorkWithoutTimeRegisterGuardService>();
@@ -346,7 +346,7 @@ public class AppTests
     }
 
     [Fact]
-    public async Task Job7_MidnightGuard_DeclineStopsTheTaskNow()
+    public async Task MidnightGuard_DeclineStopsTheTaskNow()
     {
         await app.LoginAsync();
         var (guard, row, window, from) = await MidnightPrompt(60);
@@ -363,7 +363,7 @@ public class AppTests
     }
 
     [Fact]
-    public async Task Job7_MidnightGuard_ConfirmedTaskContinuesFromMidnight()
+    public async Task MidnightGuard_ConfirmedTaskContinuesFromMidnight()
     {
         await app.LoginAsync();
         var (guard, row, window, from) = await MidnightPrompt(70);
@@ -383,7 +383,7 @@ public class AppTests
     }
 
     [Fact]
-    public async Task Job7_MidnightGuard_UnansweredPromptClosesTheDayAndShowsTheSummary()
+    public async Task MidnightGuard_UnansweredPromptClosesTheDayAndShowsTheSummary()
     {
         await app.LoginAsync();
         var (guard, row, prompt, from) = await MidnightPrompt(80);
@@ -404,7 +404,7 @@ public class AppTests
     [Theory]
     [InlineData(-40, FinishStatus.AutoFinishDueToHibernation, "Guard.HibernationDetected")]
     [InlineData(-600, FinishStatus.AutoFinishDueToClocksDifferences, "Guard.SystemClockChanged")]
-    public async Task Job7_HibernationGuardStopsTheTaskAtTheLastGoodTime(int wallSeconds, FinishStatus status, string reason)
+    public async Task HibernationGuardStopsTheTaskAtTheLastGoodTime(int wallSeconds, FinishStatus status, string reason)
     {
         await app.LoginAsync();
         var (_, row) = await RunningTask(DateTime.Now.AddMinutes(-20).AddSeconds(wallSeconds));
@@ -424,7 +424,7 @@ public class AppTests
     }
 
     [Fact]
-    public async Task Job7_MissingTaskMessageShowsTheTaskThatIsNoLongerAvailable()
+    public async Task MissingTaskMessageShowsTheTaskThatIsNoLongerAvailable()
     {
         await app.LoginAsync();
         var (task, _) = await RunningTask(DateTime.Now.AddMinutes(-4));
@@ -441,7 +441,7 @@ public class AppTests
     }
 
     [Fact]
-    public async Task Job7_MidnightJobWatchdogClosesAForgottenTaskAtTheEndOfYesterday()
+    public async Task MidnightJobWatchdogClosesAForgottenTaskAtTheEndOfYesterday()
     {
         await app.LoginAsync();
         var (_, row) = await RunningTask(DateTime.Today.AddHours(-2));
@@ -492,7 +492,7 @@ public class AppTests
     }
 
     [Fact]
-    public async Task Job10_ProfileIsSyncedOnLoginAndItsLocaleKept()
+    public async Task ProfileIsSyncedOnLoginAndItsLocaleKept()
     {
         await app.LoginAsync("piotr@rennetia.local", "piotr123");
         var store = app.Get<LocalStoreSQLiteProvider>();

@@ -8,7 +8,7 @@ namespace TimeTracking.Tests;
 public class LegacyImportTests
 {
     [Fact]
-    public void Job9_AnOlderDatabaseInUserDataIsImportedOnFirstStart()
+    public void AnOlderDatabaseInUserDataIsImportedOnFirstStart()
     {
         var userData = StandIns.NewUserDataDir();
         var legacyPath = Path.Combine(userData, "SqLite0.db");

@@ -30,7 +30,7 @@ public class ProgramTests
     }
 
     [Fact]
-    public async Task Job1_StartShowsLoginAndRegistersTrayHotKeyLoginItemAndHandlers()
+    public async Task StartShowsLoginAndRegistersTrayHotKeyLoginItemAndHandlers()
     {
         var host = program.Host;
         host.WaitForLine("tray created: Open/Minimize/Exit");
@@ -56,7 +56,7 @@ public class ProgramTests
     }
 
     [Fact]
-    public async Task Job2_LoginShowsTheServersErrorsSignsInAndLogsOut()
+    public async Task LoginShowsTheServersErrorsSignsInAndLogsOut()
     {
         var page = await SignedOutAsync();
         await page.ClickAsync("button[type=submit]");
@@ -76,7 +76,7 @@ public class ProgramTests
     }
 
     [Fact]
-    public async Task Job3_MainScreenShowsHeaderStatisticsTasksNotificationsAndFooter()
+    public async Task MainScreenShowsHeaderStatisticsTasksNotificationsAndFooter()
     {
         var page = await program.SignedInAsync();
         await WaitForTextAsync(page, "Nowy komentarz");
@@ -95,7 +95,7 @@ public class ProgramTests
     }
 
     [Fact]
-    public async Task Job4_TaskListSearchFiltersPinsTooltipRefreshAndOpensTheTask()
+    public async Task TaskListSearchFiltersPinsTooltipRefreshAndOpensTheTask()
     {
         var page = await program.SignedInAsync();
         await SetValueAsync(page, "input[name=search]", "wspornik", "input");
@@ -171,7 +171,7 @@ public class ProgramTests
     }
 
     [Fact]
-    public async Task Job8_CheckUpdateOpensTheUpdateMessageThatSaysTheAppIsUpToDate()
+    public async Task CheckUpdateOpensTheUpdateMessageThatSaysTheAppIsUpToDate()
     {
         var page = await program.SignedInAsync();
         var from = program.Host.Lines.Length;
