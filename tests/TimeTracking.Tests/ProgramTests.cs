@@ -25,6 +25,9 @@ public class ProgramTests
         {
             await ClickAsync(page, ".dropdown-menu button", "Wyloguj");
             await page.WaitForSelectorAsync("#username");
+            // The header then navigates to the main page, which redirects to Login once more: start from a fresh load.
+            await page.GoToAsync(program.Url);
+            await page.WaitForSelectorAsync("#username");
         }
         return page;
     }
