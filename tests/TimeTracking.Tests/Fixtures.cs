@@ -8,6 +8,9 @@ using TimeTracking.Model;
 using TimeTracking.Services;
 using Xunit;
 
+// Each collection starts the program with its stand-ins (and Chromium); run one at a time, so their timings do not crowd each other.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace TimeTracking.Tests;
 
 /// <summary>
