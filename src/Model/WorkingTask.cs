@@ -89,7 +89,7 @@ namespace TimeTracking.Model
             get => $"{((int)CurrentTimeAmount.TotalHours):d2}" + ":" + $"{CurrentTimeAmount.Minutes:d2}";
         }
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        TimeSpan totalTimeAmount = new TimeSpan(0);
+        TimeSpan totalTimeAmount = TimeSpan.Zero;
         public TimeSpan TotalTimeAmount { 
             
             get => totalTimeAmount;
@@ -100,7 +100,7 @@ namespace TimeTracking.Model
         /// Смотрим, сколько секунд посчитано в таймере на данный момент. Если таймер не запущен, постоянно равняемся 0
         /// </summary>
         public TimeSpan CurrentTimeAmount {
-            get => this.startDate == null ?  new TimeSpan(0) : DateTime.Now  - (DateTime) this.startDate;
+            get => this.startDate == null ?  TimeSpan.Zero : DateTime.Now  - (DateTime) this.startDate;
         }      
 
         /// <summary>

@@ -15,7 +15,7 @@ namespace TimeTracking.Model
         /// Учитывает только зафиксированное время работы, т.е. тогда, когда останавливается таймер
         /// </summary>
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        TimeSpan timeAmount = new TimeSpan(0);
+        TimeSpan timeAmount = TimeSpan.Zero;
         public TimeSpan TimeAmount { get => timeAmount; set => this.timeAmount = value; }
 
         public string TimeAmountString
@@ -45,7 +45,7 @@ namespace TimeTracking.Model
         /// </summary>
         public TimeSpan CurrentTimeAmount
         {
-            get => this.startDate == null ? new TimeSpan(0) : DateTime.Now - this.startDate.Value;
+            get => this.startDate == null ? TimeSpan.Zero : DateTime.Now - this.startDate.Value;
         }
         /// <summary>
         /// Состояние таймера для задачи
