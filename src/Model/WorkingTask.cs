@@ -61,7 +61,7 @@ namespace TimeTracking.Model
         public bool HasUrl { get => RevisionId > 0 && TaskId > 0; }
         public bool HasPriority => !string.IsNullOrEmpty(PriorityName);
 
-        public string RevisionNumberWithSufix
+        public string RevisionNumberWithSuffix
         {
             get => $"{(string.IsNullOrEmpty(RevisionNumber) ? "" : "rev.")}" + RevisionNumber;
         }
@@ -69,18 +69,18 @@ namespace TimeTracking.Model
         public string TaskNumberWithName
         {
 
-            get => !IsSubtaskOrTicket ? $"{TaskNumber} {RevisionNumberWithSufix} | {TaskName}":  $"{ParentDrawNumber} {RevisionNumberWithSufix} | {ParentDrawName} ";
+            get => !IsSubtaskOrTicket ? $"{TaskNumber} {RevisionNumberWithSuffix} | {TaskName}":  $"{ParentDrawNumber} {RevisionNumberWithSuffix} | {ParentDrawName} ";
         }
         public string TaskNumberWithProjectCode 
         { 
-            get => !IsSubtaskOrTicket ? $"{TaskNumber} {RevisionNumberWithSufix} |  ({ProjectCode})" : $"{ParentDrawNumber} {RevisionNumberWithSufix} | ({ParentProjectName}) "; 
+            get => !IsSubtaskOrTicket ? $"{TaskNumber} {RevisionNumberWithSuffix} |  ({ProjectCode})" : $"{ParentDrawNumber} {RevisionNumberWithSuffix} | ({ParentProjectName}) "; 
         }
         public string ProjectOrParentProjectName { 
             get {  
                 return IsSubtaskOrTicket ? ParentProjectName?? "" : ProjectCode?? "";
             } 
         }
-        public string TaskNumberWithRevision => !IsSubtaskOrTicket ? TaskNumber + " " + RevisionNumberWithSufix + " " : ParentDrawNumber + " " + RevisionNumberWithSufix + " ";
+        public string TaskNumberWithRevision => !IsSubtaskOrTicket ? TaskNumber + " " + RevisionNumberWithSuffix + " " : ParentDrawNumber + " " + RevisionNumberWithSuffix + " ";
 
         public string TotalTimeAmountString {
             get => $"{((int)(TotalTimeAmount+ CurrentTimeAmount).TotalHours):d2}" + ":" + $"{(TotalTimeAmount + CurrentTimeAmount).Minutes:d2}";

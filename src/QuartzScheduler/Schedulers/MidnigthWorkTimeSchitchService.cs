@@ -35,27 +35,27 @@ namespace TimeTracking.QuartzScheduler.Schedulers
         Task IJob.Execute(IJobExecutionContext context)
         {
             _logger.LogInformation($"Run ContractorExporter JOB");
-            return GuardMidnigthWorkingTime();
+            return GuardMidnightWorkingTime();
         }
 
-        async Task<bool> GuardMidnigthWorkingTime()
+        async Task<bool> GuardMidnightWorkingTime()
         {
             try
             {
-                _logger.LogInformation("GuardMidnigthWorkingTime fired");
+                _logger.LogInformation("GuardMidnightWorkingTime fired");
                 _appStateService.NotifyDayChanged();
 
                 WorkingTask? wt = _taskService.GetAnyRunningTask();
                 if (wt == null || wt.CurrentTimeAmount < TimeSpan.FromMinutes(1)) //zabezpieczenie przed sytuacja kokiedy klient nie zdążył zaczać czasu pracy a już jest po północy 
                 {
-                    _logger.LogInformation("GuardMidnigthWorkingTime no active workingTime found");
+                    _logger.LogInformation("GuardMidnightWorkingTime no active workingTime found");
                     _appStateService.NotifyOnWorkTimeCountingChangedOnBackend();
                     return false;
                 }
 
                 _appStateService.AddTimestamp();
 
-                _logger.LogInformation($"GuardMidnigthWorkingTime found active workingTime {wt}");
+                _logger.LogInformation($"GuardMidnightWorkingTime found active workingTime {wt}");
 
                 DateTime? previousActivity; //Używane tylko jeśli ktoś pikuje w nocy >20 minut (długa przerwa)
                 bool wasLongerBreak = _appStateService.HasBreakLongerThan(TimeSpan.FromMinutes(20), out previousActivity);
@@ -68,7 +68,7 @@ namespace TimeTracking.QuartzScheduler.Schedulers
                     //Watchdog: there is still an active task well into the next day that was NOT closed by
                     // MidnightContinuationGuardService or HibernationGuardService. Log a warning and stop the task
                     // at the end of the previous day without creating a new time entry.
-                    _logger.LogWarning($"GuardMidnigthWorkingTime: fallback watchdog triggered - active task still running {timeSinceMidnight} after midnight, " +
+                    _logger.LogWarning($"GuardMidnightWorkingTime: fallback watchdog triggered - active task still running {timeSinceMidnight} after midnight, " +
                         $"but was not closed by MidnightContinuationGuardService/HibernationGuardService. " +
                         $"Stopping task at 23:59:59 without creating new entry.");
 
@@ -85,14 +85,14 @@ namespace TimeTracking.QuartzScheduler.Schedulers
                 {
                     //Normal midnight crossing (the user has been continuously active): handled by
                     // MidnightContinuationGuardService's own timers. Nothing to do here.
-                    _logger.LogInformation($"GuardMidnigthWorkingTime: normal midnight crossing for task '{wt.TaskNumberWithName}' " +
+                    _logger.LogInformation($"GuardMidnightWorkingTime: normal midnight crossing for task '{wt.TaskNumberWithName}' " +
                         $"is handled by MidnightContinuationGuardService's own timers. No action needed here.");
                 }
                 else
                 {
                     //The user went inactive for a long time (> 20 min) before midnight - e.g. they left the PC running and went home.
                     // Auto-finish the task at the last-known activity time.
-                    _logger.LogInformation($"GuardMidnigthWorkingTime run StartAndStopTask with long break");
+                    _logger.LogInformation($"GuardMidnightWorkingTime run StartAndStopTask with long break");
 
                     await Task.Run(() =>
                     {
@@ -103,7 +103,7 @@ namespace TimeTracking.QuartzScheduler.Schedulers
                     }).ConfigureAwait(false);
                 }
 
-                _logger.LogInformation("GuardMidnigthWorkingTime NotifyOnWorkTimeCountingChangedOnBackend");
+                _logger.LogInformation("GuardMidnightWorkingTime NotifyOnWorkTimeCountingChangedOnBackend");
 
                 _appStateService.NotifyOnWorkTimeCountingChangedOnBackend();
             }
