@@ -181,6 +181,7 @@ namespace TimeTracking.Services
                     return;
                 }
 
+                ReleasePendingTaskIfNotRunning();
                 lock (_guardLock)
                 {
                     // If a window is already pending, do NOT show another one
@@ -404,6 +405,11 @@ namespace TimeTracking.Services
         /// </summary>
         private void FinalizeAtMidnight(bool resumedAfterDeadline = false)
         {
+            if (ReleasePendingTaskIfNotRunning())
+            {
+                return;
+            }
+
             TimeTracking.Model.WorkingTask pendingTaskSnapshot;
             DateTime shownDate;
             bool confirmed;
@@ -548,6 +554,30 @@ namespace TimeTracking.Services
             ClearPendingState();
             _preMidnightTimer.Stop();
             SchedulePreMidnightTimer();
+        }
+
+        /// <summary>
+        /// Lets the pending task go, as CancelPendingWindow does, once it is no longer the running task
+        /// (stopped, switched for another one or its user signed out). Returns true if it was let go.
+        /// </summary>
+        private bool ReleasePendingTaskIfNotRunning()
+        {
+            TimeTracking.Model.WorkingTask pendingTaskSnapshot;
+            lock (_guardLock)
+            {
+                pendingTaskSnapshot = _pendingTask;
+            }
+
+            if (pendingTaskSnapshot == null || pendingTaskSnapshot.RevisionId == _taskService.GetAnyRunningTask()?.RevisionId)
+            {
+                return false;
+            }
+
+            _logger.LogInformation(
+                "MidnightContinuationGuardService: pending task '{Task}' is no longer running, releasing it.",
+                pendingTaskSnapshot.TaskNumberWithName);
+            CancelPendingWindow();
+            return true;
         }
 
         private async Task ShowGuardWindowAsync(bool fromShortcutPreview = false)

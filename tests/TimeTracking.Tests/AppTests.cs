@@ -383,6 +383,27 @@ public class AppTests
     }
 
     [Fact]
+    public async Task MidnightGuard_ConfirmedTaskStoppedBeforeMidnightIsNotContinued()
+    {
+        await app.LoginAsync();
+        var (guard, row, window, from) = await MidnightPrompt(90);
+        guard.ConfirmContinuation();
+        app.Host.WaitForLine($"window {window} closed", from);
+        var task = app.Get<TaskService>().GetAnyRunningTask();
+        var countedSeconds = (int)task.CurrentTimeAmount.TotalSeconds;
+        task.IsRunning = false; // the Stop button, as TasksComponnet handles it
+        app.Get<WorkingTimeService>().StopTask(countedSeconds, FinishStatus.FinishByUser);
+
+        Call(guard, "PreMidnightTimer_Elapsed", null, null);
+        Call(guard, "FinalizeAtMidnight", false);
+
+        Assert.Equal((true, (int)FinishStatus.FinishByUser), (Row(row).IsStopped, Row(row).FinishStatus));
+        Assert.DoesNotContain(WorkTimes(), w => w.Id > row && !w.IsStopped);
+        Assert.Null(app.Get<TaskService>().GetAnyRunningTask());
+        Retire(guard);
+    }
+
+    [Fact]
     public async Task MidnightGuard_UnansweredPromptClosesTheDayAndShowsTheSummary()
     {
         await app.LoginAsync();
