@@ -1052,7 +1052,11 @@ public class WorkingTimeService : IDisposable
                             localItems.Add(local);
                         }
 
-                        ApplyServerTruthToLocal(local, api, apiRevisionId, apiStartDate, apiStopDate);
+                        // A row pushed after this snapshot was requested keeps the state it sent.
+                        if (local.LastSyncDateTime <= snapshotRequestedAt.ToUniversalTime())
+                        {
+                            ApplyServerTruthToLocal(local, api, apiRevisionId, apiStartDate, apiStopDate);
+                        }
                         if (local.Id > 0)
                         {
                             usedLocalIds.Add(local.Id);
@@ -1271,6 +1275,12 @@ public class WorkingTimeService : IDisposable
             // Ignore brand new local rows created after snapshot request start.
             // This prevents false "Naliczanie zostalo zmienione" notification for fresh starts.
             if (local.StartDate >= snapshotRequestedAt.AddSeconds(-2))
+            {
+                continue;
+            }
+
+            // Nor rows pushed after it: the snapshot is older than what they sent.
+            if (local.LastSyncDateTime > snapshotRequestedAt.ToUniversalTime())
             {
                 continue;
             }

@@ -1,3 +1,4 @@
+using System.Diagnostics.Tracing;
 using System.Reflection;
 using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.AspNetCore.Components.Web;
@@ -334,14 +335,14 @@ public class AppTests
 
     /// <summary>The prompt before midnight for a task running since the given minutes before the last midnight
     /// (each test its own start: rows of one revision with one start are one entry to the program).</summary>
-    private async Task<(MidnightContinuationGuardService Guard, int Row, string Window, int From)> MidnightPrompt(int minutesBeforeMidnight)
+    private async Task<(MidnightContinuationGuardService Guard, int Row, string Window, int From)> MidnightPrompt(int minutesBeforeMidnight, int revision = 1011, int taskId = 101)
     {
-        var (_, row) = await RunningTask(DateTime.Today.AddMinutes(-minutesBeforeMidnight));
+        var (task, row) = await RunningTask(DateTime.Today.AddMinutes(-minutesBeforeMidnight), revision, taskId);
         var guard = Create<MidnightContinuationGuardService>(("MidnightGuardPromptMinutes", "1440"), ("MidnightGuardAutoContinueIfStartedWithinMinutes", "0"));
         var from = app.Host.Lines.Length;
         Call(guard, "PreMidnightTimer_Elapsed", null, null);
         var window = WaitForWindow("MidnightContinuationGuard", from);
-        Assert.Equal(("WB-101 rev.2 | Frame drawing", false), (guard.CurrentTaskTitle, guard.IsPostMidnightSummary));
+        Assert.Equal((task.TaskNumberWithName, false), (guard.CurrentTaskTitle, guard.IsPostMidnightSummary));
         return (guard, row, window, from);
     }
 
@@ -401,6 +402,50 @@ public class AppTests
         Assert.DoesNotContain(WorkTimes(), w => w.Id > row && !w.IsStopped);
         Assert.Null(app.Get<TaskService>().GetAnyRunningTask());
         Retire(guard);
+    }
+
+    /// <summary>Signals the event an async flow holds in <see cref="Answered"/> once an HTTP call made on that flow has its answer.</summary>
+    private sealed class HttpAnswers : EventListener
+    {
+        public static readonly AsyncLocal<ManualResetEventSlim> Answered = new();
+
+        protected override void OnEventSourceCreated(EventSource source)
+        {
+            if (source.Name == "System.Net.Http") EnableEvents(source, EventLevel.Informational);
+        }
+
+        protected override void OnEventWritten(EventWrittenEventArgs e)
+        {
+            if (e.EventName == "RequestStop") Answered.Value?.Set();
+        }
+    }
+
+    [Fact]
+    public async Task MidnightGuard_ReverseSyncRequestedBeforeTheCloseWasPushedDoesNotUndoIt()
+    {
+        await app.LoginAsync();
+        var (guard, row, window, from) = await MidnightPrompt(100, 1051, 105); // its own revision: one revision's continuations from one midnight are one entry
+        guard.ConfirmContinuation();
+        app.Host.WaitForLine($"window {window} closed", from);
+        var service = app.Get<WorkingTimeService>();
+        using var answers = new HttpAnswers();
+        var fetched = new ManualResetEventSlim();
+        Task staleSync;
+        lock (typeof(WorkingTimeService).GetField("dbLock", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(service)!)
+        {
+            // Its snapshot is taken while the entry is still open; applying it waits for the lock.
+            staleSync = Task.Run(() => { HttpAnswers.Answered.Value = fetched; Call(service, "SyncWorkingTimesFromApi"); });
+            Assert.True(fetched.Wait(TimeSpan.FromSeconds(30)));
+            Call(guard, "FinalizeAtMidnight", false);
+            Call(service, "BackgroundTimeSynchronizer", null, null); // pushes the close and the continuation
+        }
+        await staleSync;
+
+        Assert.Equal((true, (int)FinishStatus.FinishByUser, DateTime.Today.AddSeconds(-1)), (Row(row).IsStopped, Row(row).FinishStatus, Row(row).StopDate));
+        Assert.Equal(DateTime.Today, WorkTimes().Single(w => w.RevId == 1051 && !w.IsStopped).StartDate);
+        Retire(guard);
+        service.StopTask(0, FinishStatus.FinishByUser, synchronized: true);
+        app.Get<AppStateEventHelper>().SetIsWorkTimeCountingState(false);
     }
 
     [Fact]
